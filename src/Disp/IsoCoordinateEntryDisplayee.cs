@@ -1,0 +1,74 @@
+using Hi.Disp;
+using Hi.Disp.Flag;
+using Hi.Geom;
+using Hi.Mech;
+using Hi.Mech.Topo;
+using Hi.Machining.MachiningEquipmentUtils;
+using Hi.Numerical;
+
+namespace HiNC_2025_win_desktop.Disp {
+    public class IsoCoordinateEntryDisplayee : IAnchoredDisplayee {
+        public Func<HardNcEnv?>? NcEnvFunc { get; set; }
+        public Func<IMachiningEquipment?>? MillingEquipmentFunc { get; set; }
+
+        private HardNcEnv? NcEnv => NcEnvFunc?.Invoke();
+        /// <summary>
+        /// Key looked up in the environment's ISO coordinate table; when it is missing, nothing is
+        /// drawn or bounded.
+        /// </summary>
+        public string IsoCoordinateId { get; set; } = "G54";
+
+        public IsoCoordinateEntryDisplayee(
+            Func<HardNcEnv?> ncEnvFunc,
+            Func<IMachiningEquipment?> millingEquipmentSource) {
+            this.NcEnvFunc = ncEnvFunc;
+            this.MillingEquipmentFunc = millingEquipmentSource;
+        }
+
+        #region IAnchoredDisplayee member
+        public void Display(Bind bind) {
+            HardNcEnv? isoNcEnv = NcEnv;
+            if (isoNcEnv == null) return;
+
+            // Both a missing table and a missing key end up as false here.
+            if (!(isoNcEnv.IsoCoordinateTable?.TryGetValue(IsoCoordinateId, out Vec3d o) ?? false) || o == null) return;
+            if (o == null) return;
+
+            string text = IsoCoordinateId ?? "";
+            // Unlike ExpandToBox3d, a null world origin is not rejected here and is still passed
+            // to Trans.
+            Vec3d? worldorigin = MillingEquipmentFunc?.Invoke()?.GetIsoCoordinatePosition(o);
+
+            bind.ModelMatStack.Push();
+            bind.ModelMatStack.Trans(worldorigin);
+            CoordinateDrawing.Display(bind, text);
+            bind.ModelMatStack.Pop();
+        }
+
+        public void ExpandToBox3d(Box3d dst) {
+            HardNcEnv? isoNcEnv = NcEnv;
+            if (isoNcEnv == null) return;
+
+            if (!(isoNcEnv.IsoCoordinateTable?.TryGetValue(IsoCoordinateId, out Vec3d o) ?? false) || o == null) return;
+
+            Vec3d? worldorigin = MillingEquipmentFunc?.Invoke()?.GetIsoCoordinatePosition(o);
+            if (worldorigin == null) return;
+
+            dst.Expand(worldorigin);
+        }
+
+        public Anchor? GetAnchor() {
+            Func<IMachiningEquipment?>? mef = MillingEquipmentFunc;
+            if (mef == null) return null;
+            IMachiningEquipment? me = mef?.Invoke();
+            if (me == null) return null;
+            IMachiningChain? mc = me.GetMachiningChain();
+            if (mc == null) return null;
+            // Anchored to the machining chain itself, whereas the Heidenhain marker uses the table
+            // buckle.
+            return mc.GetAnchor();
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,36 @@
+using Hi.HiNcKits;
+using Hi.Mech;
+using Hi.MachiningProcs;
+using System.Windows;
+
+namespace HiNC_2025_win_desktop.Mech.MachiningChains;
+
+public partial class MachiningChainWindow : Window
+{
+  public LocalProjectService? MachiningProjectService { get; }
+
+  public MachiningProject? MachiningProject => this.MachiningProjectService?.MachiningProject;
+
+  public UserService UserService { get; }
+
+  public MachiningChainWindow( LocalProjectService projectService, UserService appService )
+  {
+    InitializeComponent();
+
+    this.MachiningProjectService = projectService;
+    this.UserService = appService;
+
+    // Getter and setter both assume the service is set; the constructor always assigns it before
+    // this call.
+    MachiningChainPageControl.SetMachiningChainAccessors(
+      getter: () => this.MachiningProjectService!.MachiningChain,
+      setter: ( chain ) =>
+      {
+        // Without equipment the new chain is ignored, yet the page still refreshes from the
+        // getter.
+        if ( this.MachiningProjectService!.MachiningEquipment is not null )
+          this.MachiningProjectService.MachiningChain = chain;
+      }
+    );
+  }
+}
