@@ -85,7 +85,7 @@ namespace HiNC_2025_win_desktop {
         public string HiAPIVersion {
             get {
                 try {
-                    var assemblyVersion = typeof(Hi.HiNcKits.UserService).Assembly.GetName().Version;
+                    var assemblyVersion = typeof(LocalProjectService).Assembly.GetName().Version;
                     // Both the format and the fallback use {0} for the version. A localized
                     // resource must keep that placeholder, or string.Format will throw and the
                     // catch returns the "Unknown" text.

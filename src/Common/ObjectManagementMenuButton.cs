@@ -1,5 +1,3 @@
-using HiNC_2025_win_desktop.MenuViews;
-using HiNC_2025_win_desktop.ViewModels.Pages.GroupPage;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;

@@ -69,10 +69,8 @@ namespace HiNC_2025_win_desktop.Mission
             fixedType.SetResourceReference(ComboBoxItem.ContentProperty, "PreSetting_Fixed");
             ResolutionTypeComboBox.Items.Add(fixedType);
 
-            // Setting the index raises SelectionChanged, which may replace the command's
-            // resolution with FeedPerCycle; UpdateResolutionUI then selects the item matching
-            // whatever resolution the command ends up holding.
-            ResolutionTypeComboBox.SelectedIndex = 0; // Default: FeedPerCycle
+            // No index is set here: UpdateResolutionUI selects the item matching the command's own
+            // resolution, so showing a command never replaces it.
         }
 
         private void BrowseRuntimeGeomFile_Click(object sender, RoutedEventArgs e)

@@ -31,11 +31,13 @@ namespace HiNC_2025_win_desktop.Mission
         {
             MachiningProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
             InitializeComponent();
+            ScriptTextBox.TextChanged += ScriptTextBox_TextChanged;
             DataContextChanged += OnDataContextChanged;
             Loaded += ScriptCommandPanel_Loaded;
         }
 
         private string _lastTitle = string.Empty;
+        private bool _isUpdating;
 
         private void ScriptCommandPanel_Loaded(object sender, RoutedEventArgs e)
         {
@@ -61,6 +63,17 @@ namespace HiNC_2025_win_desktop.Mission
 
         private void UpdateUI()
         {
+            // The guard keeps filling the editor from being written back as an edit.
+            _isUpdating = true;
+            ScriptTitleTextBox.Text = ScriptCommand?.Title ?? string.Empty;
+            ScriptTextBox.Text = ScriptCommand?.Script ?? string.Empty;
+            _isUpdating = false;
+        }
+
+        private void ScriptTextBox_TextChanged(object? sender, EventArgs e)
+        {
+            if (!_isUpdating && ScriptCommand != null)
+                ScriptCommand.Script = ScriptTextBox.Text;
         }
 
         private void ScriptTitleTextBox_KeyUp(object sender, KeyEventArgs e)
@@ -71,6 +84,8 @@ namespace HiNC_2025_win_desktop.Mission
             if (currentTitle != _lastTitle)
             {
                 _lastTitle = currentTitle;
+                if (ScriptCommand != null)
+                    ScriptCommand.Title = currentTitle;
                 TitleChanged?.Invoke(this, EventArgs.Empty);
             }
         }

@@ -1,5 +1,6 @@
 using Hi.Disp;
 using Hi.MachiningProcs;
+using HiNC_2025_win_desktop.Disp;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -22,13 +22,13 @@ public partial class SelectedStepInfoPanel : UserControl
     /// fails here rather than later.
     /// </summary>
     private readonly ILogger<SelectedStepInfoPanel> _logger = App.ServiceProvider.GetRequiredService<ILogger<SelectedStepInfoPanel>>();
-    public Hi.HiNcKits.UserService UserService { get; }
+    public UserService UserService { get; }
     private LocalProjectService MachiningProjectService { get; }
     public MachiningProject MachiningProject => MachiningProjectService?.MachiningProject;
 
     public SelectedStepInfoPanel()
     {
-        UserService = App.ServiceProvider.GetRequiredService<Hi.HiNcKits.UserService>();
+        UserService = App.ServiceProvider.GetRequiredService<UserService>();
         MachiningProjectService = App.ServiceProvider.GetRequiredService<LocalProjectService>();
 
         InitializeComponent();

@@ -28,7 +28,7 @@ public partial class FixturePage : UserControl, IDisposable
     private bool _disposed = false;
     private readonly FixtureEditorDisplayeeConfig _config;
     
-    public FixturePage(LocalProjectService projectService, Hi.HiNcKits.UserService appService)
+    public FixturePage(LocalProjectService projectService, UserService appService)
     {
         InitializeComponent();
         
@@ -161,6 +161,9 @@ public partial class FixturePage : UserControl, IDisposable
                 _logger.LogError(ex, "{Message}", ex.Message);
             }
         };
+        // The editor has already written the typed value into the fixture's own transformer,
+        // which the canvas reads through the displayee; the update only has to be accepted.
+        GeomToWorkpieceTransformerControl.UpdateByTransformerFunc = () => Task.CompletedTask;
         GeomToWorkpieceTransformerControl.UpdateUI();
 
         // 初始化工作台变换器控件
@@ -181,6 +184,7 @@ public partial class FixturePage : UserControl, IDisposable
                 _logger.LogError(ex, "{Message}", ex.Message);
             }
         };
+        GeomToTableTransformerControl.UpdateByTransformerFunc = () => Task.CompletedTask;
         GeomToTableTransformerControl.UpdateUI();
 
         ViewDropdown.DispEngine = RenderCanvas.DispEngine;

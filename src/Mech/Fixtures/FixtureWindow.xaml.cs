@@ -14,13 +14,13 @@ namespace HiNC_2025_win_desktop.Mech.Fixtures;
 
 public partial class FixtureWindow : Window
 {
-    private Hi.HiNcKits.UserService UserService { get; }
+    private UserService UserService { get; }
     public LocalProjectService MachiningProjectService { get; }
     public MachiningProject? MachiningProject => MachiningProjectService?.MachiningProject!;
     
     private readonly FixturePage _fixturePage;
     
-    public FixtureWindow(LocalProjectService projectService, Hi.HiNcKits.UserService appService)
+    public FixtureWindow(LocalProjectService projectService, UserService appService)
     {
         InitializeComponent();
 

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using Hi.Geom;
 using Hi.Milling.Cutters;
 using HiNC_2025_win_desktop.Geom;
-using HiNC_2025_win_desktop.Dialogs;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

@@ -141,9 +141,6 @@ public partial class HolderPanel : UserControl, INotifyPropertyChanged
     /// </summary>
     private void UpdateUI()
     {
-        // Because HolderTypeComboBox_SelectionChanged sets the guard before it assigns
-        // CurrentHolder, the resulting UpdateUI call returns here and leaves the sub-panel
-        // unrefreshed.
         if (_isUpdating) return;
 
         try
@@ -211,8 +208,6 @@ public partial class HolderPanel : UserControl, INotifyPropertyChanged
 
         try
         {
-            _isUpdating = true;
-
             var selectedItem = HolderTypeComboBox.SelectedItem as ComboBoxItem;
             string holderType = selectedItem?.Tag?.ToString() ?? "None";
 
@@ -263,10 +258,6 @@ public partial class HolderPanel : UserControl, INotifyPropertyChanged
         catch (Exception ex)
         {
             _logger.LogError(ex, "{Message}", ex.Message);
-        }
-        finally
-        {
-            _isUpdating = false;
         }
     }
 

@@ -10,7 +10,6 @@ using Hi.MachiningProcs;
 using Hi.NcMech.Solids;
 using Hi.WpfPlus;
 using HiNC_2025_win_desktop.Common;
-using HiNC_2025_win_desktop.Common.DialogPanels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;

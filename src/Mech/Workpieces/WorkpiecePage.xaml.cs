@@ -22,10 +22,8 @@ using Hi.NcMech.Workpieces;
 using Hi.Physics;
 using Hi.WpfPlus;
 using Hi.WpfPlus.Disp;
-using HiNC_2025_win_desktop.File;
 using HiNC_2025_win_desktop.Geom;
 using HiNC_2025_win_desktop.Mech.Topo;
-using HiNC_2025_win_desktop.Physics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
@@ -334,6 +332,9 @@ public partial class WorkpiecePage : UserControl,IDisposable
                 _logger.LogError(ex, "{Message}", ex.Message);
             }
         };
+        // The editor has already written the typed value into the workpiece's own transformer,
+        // which the canvas reads through the displayee; the update only has to be accepted.
+        GeomToFixtureTransformerControl.UpdateByTransformerFunc = () => Task.CompletedTask;
         GeomToFixtureTransformerControl.UpdateUI();
 
         GeomToProgramZeroTransformerControl.GetTransformerFunc = () => Workpiece?.WorkpieceGeomToProgramZeroTransformer;
@@ -352,6 +353,7 @@ public partial class WorkpiecePage : UserControl,IDisposable
                 _logger.LogError(ex, "{Message}", ex.Message);
             }
         };
+        GeomToProgramZeroTransformerControl.UpdateByTransformerFunc = () => Task.CompletedTask;
         GeomToProgramZeroTransformerControl.UpdateUI();
 
         // 设置视图下拉菜单的显示引擎

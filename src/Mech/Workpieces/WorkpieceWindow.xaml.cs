@@ -24,7 +24,7 @@ namespace HiNC_2025_win_desktop.Mech.Workpieces
     public MachiningProject MachiningProject => MachiningProjectService?.MachiningProject;
 
     // ========= 窗口初始化 =========
-    public WorkpieceWindow(LocalProjectService projectService, Hi.HiNcKits.UserService appService)
+    public WorkpieceWindow(LocalProjectService projectService, UserService appService)
     {
       InitializeComponent();
       this.UserService = appService;

@@ -7,6 +7,7 @@ using System.Windows.Controls.Primitives;
 using Hi.Machining.MachiningEquipmentUtils;
 using Hi.MachiningProcs;
 using Hi.Numerical;
+using HiNC_2025_win_desktop.Disp;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Runtime.CompilerServices;

@@ -42,4 +42,40 @@ namespace Hi.Geom
     {
         void ExpandToBox3d(Box3d dst);
     }
+
+    public class Cylindroid
+    {
+    }
+
+    public class ExtendedCylinder
+    {
+    }
+
+    public class GeomCombination
+    {
+    }
+
+    public interface IGetStl
+    {
+    }
+
+    public interface IStlSource
+    {
+    }
+
+    public class PairZr
+    {
+    }
+
+    public class Stl
+    {
+    }
+
+    public class StlFile
+    {
+    }
+
+    public class TransformationGeom
+    {
+    }
 }

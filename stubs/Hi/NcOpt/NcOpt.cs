@@ -6,4 +6,8 @@ namespace Hi.NcOpt
         public double MinFeedPerTooth_mm { get; set; }
         public double MaxFeedPerTooth_mm { get; set; }
     }
+
+    public class MillingCutterOptOption
+    {
+    }
 }

@@ -36,4 +36,28 @@ namespace Hi.Mech.Topo
 
         public void ExpandToBox3d(Box3d dst, Anchor root, params IAnchoredDisplayee[] displayees) { }
     }
+
+    public class DynamicRotation
+    {
+    }
+
+    public class DynamicTranslation
+    {
+    }
+
+    public class GeneralTransform
+    {
+    }
+
+    public interface ITransformer
+    {
+    }
+
+    public class StaticFreeform
+    {
+    }
+
+    public class StaticTranslation
+    {
+    }
 }
