@@ -70,6 +70,8 @@ public partial class App : Application
         #region 设置日志
 
         // 创建 Serilog 日志记录器
+        // Providers added to the host's logger factory are written to through this collection.
+        var providers = new LoggerProviderCollection();
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Information()
             .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}")
@@ -80,6 +82,7 @@ public partial class App : Application
                 retainedFileCountLimit: 30, // 保留 30 个文件
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}"
             )
+            .WriteTo.Providers(providers)
             .CreateLogger();
 
         #endregion
@@ -94,7 +97,7 @@ public partial class App : Application
                     .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
                     .AddJsonFile($"appsettings.{env.EnvironmentName}.json", optional: true, reloadOnChange: true);
             })
-            .UseSerilog()
+            .UseSerilog(providers: providers)
             .ConfigureServices((context, services) =>
             {
                 ConfigureServices(context.Configuration, services);
@@ -112,6 +115,9 @@ public partial class App : Application
         InitializeLanguage();
 
         var mainWindow = ServiceProvider.GetRequiredService<MainWindow>();
+        // The program ends when this window closes, even while hidden singleton windows remain.
+        MainWindow = mainWindow;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
 
         // 加入不通知扩展日志。
         var loggerFactory = ServiceProvider.GetRequiredService<ILoggerFactory>();
@@ -145,12 +151,14 @@ public partial class App : Application
             var logger = serviceProvider.GetRequiredService<ILogger<UserService>>();
             var service = new UserService(logger);
 
-            // A relative path, so the file is looked up in the current directory; without it the
-            // service keeps its default configuration and no path is set.
+            // A relative path, so the file is looked up in the current directory. The path is set
+            // even before the file exists, so the first saved preference creates it; without the
+            // file the service keeps its default configuration.
             string path = "UserConfig.xml";
+            service.UserConfigPath = path;
+            UserConfig.Reg();
             if (File.Exists(path))
             {
-                service.UserConfigPath = path;
                 var progress = ActionProgress<object>.FromLogger(logger);
                 service.UserConfig = XFactory.GenByFile<UserConfig>(
                     ".", path, progress, true);

@@ -47,10 +47,11 @@ namespace HiNC_2025_win_desktop {
         }
 
         /// <summary>
-        /// The path is recomputed on every access and is relative to the working directory. After
+        /// The path is recomputed on every access and is relative to the working directory. It is
+        /// the name the daily rolling file sink gives today's file (log-yyyyMMdd.txt). After
         /// midnight it points at the new day's file, which may not exist yet.
         /// </summary>
-        string LogFilePath => Path.Combine("logs", $"log-{DateTime.Now:yyyy-MM-dd}.txt");
+        string LogFilePath => Path.Combine("logs", $"log-{DateTime.Now:yyyyMMdd}.txt");
 
         private PlayerPanel PlayerPanel { get; init; }
         private PlayerToolBar PlayerToolBar { get; init; }

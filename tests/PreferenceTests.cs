@@ -62,4 +62,13 @@ public class PreferenceTests : IDisposable
 
         Assert.Equal(["ToolId", "LineNo"], service.DisplayedStepPresentAccessList.Select(p => p.Key));
     }
+
+    [Fact]
+    public void PhysicsOptionsNeedTheLicenceAsWellAsTheOption()
+    {
+        var service = new UserService(NullLogger.Instance);
+        service.UserConfig.ShowPhysicsOptions = true;
+
+        Assert.False(service.EnablePhysics);
+    }
 }

@@ -1,8 +1,5 @@
 using Hi.Disp.Flag;
-using Hi.Machining.MachiningEquipmentUtils;
 using Hi.MachiningProcs;
-using Hi.NcMech.Fixtures;
-using Hi.NcMech.Workpieces;
 using HiNC_2025_win_desktop.Disp;
 using Xunit;
 
@@ -13,8 +10,10 @@ public class SceneTests
     [Fact]
     public void RootAnchorFollowsTheFlagPriority()
     {
-        var equipment = new MachiningEquipment { Workpiece = new Workpiece(), Fixture = new Fixture(), MachiningTool = new MachiningTool() };
-        var displayee = new MachiningProjectDisplayee(new LocalProjectService { MachiningEquipment = equipment });
+        var service = new LocalProjectService();
+        service.NewProject(Path.Combine(Directory.CreateTempSubdirectory("scene").FullName, "p.xml"));
+        var equipment = service.MachiningEquipment;
+        var displayee = new MachiningProjectDisplayee(service);
         var flags = displayee.RenderingFlagBitArray;
         flags.SetAll(false);
 

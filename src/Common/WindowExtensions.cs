@@ -23,4 +23,17 @@ public static class WindowExtensions
         field.Show();
         return (field, true);
     }
+
+    /// <summary>
+    /// For a window the container keeps as a singleton: closing hides it, so it keeps its state
+    /// and can be shown again. The application's own shutdown still closes it.
+    /// </summary>
+    public static void HideOnClose(this Window window)
+    {
+        window.Closing += (s, e) =>
+        {
+            e.Cancel = true;
+            window.Hide();
+        };
+    }
 }

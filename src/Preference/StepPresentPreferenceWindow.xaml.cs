@@ -11,6 +11,7 @@ using System.Resources;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using HiNC_2025_win_desktop.Common;
 
 /// <summary>
 /// Window for configuring step presentation key preferences.
@@ -52,6 +53,7 @@ public partial class StepPresentPreferenceWindow : Window
         try
         {
             InitializeComponent();
+            this.HideOnClose();
             UserService = App.ServiceProvider.GetRequiredService<UserService>();
 
             // Initialize resource manager for Hi.MachiningSteps

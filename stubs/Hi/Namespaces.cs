@@ -10,20 +10,8 @@ namespace HiMech.MechCom
     internal static class NamespaceMarker { }
 }
 
-namespace Hi.NcMech.Solids
-{
-    internal static class NamespaceMarker { }
-}
 
-namespace Hi.HiNcKits
-{
-    internal static class NamespaceMarker { }
-}
 
-namespace Hi
-{
-    internal static class NamespaceMarker { }
-}
 
 namespace HiCbtr.Common
 {
@@ -110,11 +98,6 @@ namespace Hi.Common.Logging
     internal static class NamespaceMarker { }
 }
 
-namespace Hi.Numerical.MachiningMotionResolutionUtils
-{
-    internal static class NamespaceMarker { }
-}
-
 namespace Hi.NcMech.Machinings
 {
     internal static class NamespaceMarker { }
@@ -125,10 +108,6 @@ namespace Hi.Mech.Mechs
     internal static class NamespaceMarker { }
 }
 
-namespace Hi.MillingForces.Fittings
-{
-    internal static class NamespaceMarker { }
-}
 
 namespace Hi.Motion.MotionUtilities
 {

@@ -68,7 +68,8 @@ public partial class MachiningChainPage : UserControl
   private void InitializeObjectManagementButton()
   {
     // Load and save dialogs filter on the .mt extension and expect an IMachiningChain.
-    this.ObjectManagementButton.FileExtension = "mt";
+    this.ObjectManagementButton.FileExtension = ".mt";
+    this.ObjectManagementButton.FileDescription = "Machine Tool Files (*.mt)|*.mt|All Files (*.*)|*.*";
     this.ObjectManagementButton.LoadType = typeof( Hi.Mech.IMachiningChain );
     this.ObjectManagementButton.BaseDirectory = this.MachiningProject?.BaseDirectory ?? "";
     this.ObjectManagementButton.EditorPanel = this.ManagementPanel;

@@ -2,6 +2,7 @@ using Hi.HiNcKits;
 using Hi.Mech;
 using Hi.MachiningProcs;
 using System.Windows;
+using HiNC_2025_win_desktop.Common;
 
 namespace HiNC_2025_win_desktop.Mech.MachiningChains;
 
@@ -16,6 +17,7 @@ public partial class MachiningChainWindow : Window
   public MachiningChainWindow( LocalProjectService projectService, UserService appService )
   {
     InitializeComponent();
+    this.HideOnClose();
 
     this.MachiningProjectService = projectService;
     this.UserService = appService;

@@ -42,6 +42,8 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
 
         // 当前刀库
         private MachiningToolHouse _toolHouse;
+        // The house the menu button's setter replaced last; a paste merges into it.
+        private MachiningToolHouse _toolHouseBeforeSet;
         public MachiningToolHouse ToolHouse
         {
             get => _toolHouse;
@@ -146,6 +148,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
             {
                 if (value is MachiningToolHouse newToolHouse)
                 {
+                    _toolHouseBeforeSet = _toolHouse;
                     ToolHouse = newToolHouse;
                 }
             };
@@ -196,18 +199,19 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
             if (obj is MachiningToolHouse pastedToolHouse)
             {
                 // 合并粘贴的刀库到当前刀库，每把刀具分配新的刀号
+                // The menu button has already made the pasted house current, so the house shown
+                // before it is brought back first and the pasted tools are merged into that.
+                ToolHouse = _toolHouseBeforeSet;
                 int nextToolId = GetNextAvailableToolId();
                 // Only keys 1 to 1000 of the pasted house are read. They are added in ascending
                 // order under consecutive new ids that start after the highest listed id. For
                 // example, if the list ends at 7 and the pasted keys are 2 and 5, they become 8
-                // and 9.
-                for (int id = 1; id <= 1000; id++)
+                // and 9. The keys are listed before adding, so a house pasted into itself adds
+                // each tool once.
+                foreach (int id in Enumerable.Range(1, 1000).Where(k => pastedToolHouse.ContainsKey(k)).ToList())
                 {
-                    if (pastedToolHouse.ContainsKey(id))
-                    {
-                        _toolHouse[nextToolId] = pastedToolHouse[id];
-                        nextToolId++;
-                    }
+                    _toolHouse[nextToolId] = pastedToolHouse[id];
+                    nextToolId++;
                 }
                 
                 RefreshToolList();
@@ -277,7 +281,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
 
         // 内部方法：获取刀具的显示备注
         // 优先返回刀具的备注（Note），若为空则返回抽象备注
-        private string GetDisplayNote(MillingTool tool)
+        internal static string GetDisplayNote(MillingTool tool)
         {
             // A null tool shows as empty text. A tool with no Note shows its abstract note
             // prefixed with "#", so an AbstractNote of "A" displays as "#A".

@@ -31,10 +31,9 @@ public class ToolViewModel : INotifyPropertyChanged
   public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
   public virtual void OnPropertyChanged( string propertyName ) => PropertyChanged?.Invoke( this, new System.ComponentModel.PropertyChangedEventArgs( propertyName ) );
   /// <summary>
-  /// Prefers AbstractNote, falls back to Note, else empty; whitespace-only text counts as absent,
-  /// and a null Tool gives empty.
+  /// Follows ToolHousePage.GetDisplayNote: the tool's Note first, then its abstract note.
   /// </summary>
-  public string DisplayNote => !string.IsNullOrWhiteSpace( Tool?.AbstractNote ) ? Tool.AbstractNote : !string.IsNullOrWhiteSpace( Tool?.Note ) ? Tool.Note : string.Empty;
+  public string DisplayNote => ToolHousePage.GetDisplayNote( Tool );
 }
 
 public partial class ToolHouseWindow : Window

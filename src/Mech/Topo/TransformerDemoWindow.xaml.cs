@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using System.Windows;
 using Hi.Mech.Topo;
+using HiNC_2025_win_desktop.Common;
 
 namespace HiNC_2025_win_desktop.Mech.Topo;
 
@@ -18,6 +19,7 @@ public partial class TransformerDemoWindow : Window
     public TransformerDemoWindow()
     {
         InitializeComponent();
+        this.HideOnClose();
         
         // 初始化时创建默认变换器
         _transformer = new NoTransform();

@@ -71,7 +71,15 @@ namespace Hi.Disp
         public void Dispose() { }
     }
 
+    /// <summary>Shows a displayee in a view; the stand-in keeps the displayee and draws nothing.</summary>
     public class DispEngine
     {
+        public IDisplayee Displayee { get; set; }
+
+        public void SetViewToIsometricView() { }
+        public void SetViewToFrontView() { }
+        public void SetViewToRightView() { }
+        public void SetViewToTopView() { }
+        public void TurnBackView() { }
     }
 }

@@ -1,11 +1,18 @@
 // Stand-in for the engine's project types (Hi.MachiningProcs): a plain project holder; no
 // simulation runs and no engine file format is rebuilt.
+using System.Xml.Linq;
 using Hi.Coloring;
+using Hi.Common.XmlUtils;
 using Hi.CutterLocations.ClStrips;
 using Hi.Disp;
+using Hi.Machining;
 using Hi.Machining.MachiningEquipmentUtils;
 using Hi.MachiningSteps;
+using Hi.Mech;
+using Hi.NcMech.Fixtures;
+using Hi.NcMech.Workpieces;
 using Hi.Numerical;
+using Hi.ShellCommands;
 
 namespace Hi.MachiningProcs
 {
@@ -30,13 +37,32 @@ namespace Hi.MachiningProcs
         public DictionaryColorGuide DictionaryColorGuide { get; set; } = new DictionaryColorGuide();
     }
 
-    public class MachiningProject
+    /// <summary>
+    /// A project and the parts the windows edit. It saves as a plain element of its own, not in
+    /// the engine's file format.
+    /// </summary>
+    public class MachiningProject : IMakeXmlSource
     {
+        public static string XName => nameof(MachiningProject);
+
+        public string BaseDirectory { get; set; }
+        public MachiningEquipment MachiningEquipment { get; set; } = new MachiningEquipment
+        {
+            MachiningChain = new MachiningChain(),
+            Fixture = new Fixture(),
+            Workpiece = new Workpiece(),
+            MachiningTool = new MachiningTool(),
+        };
+        public MachiningToolHouse MachiningToolHouse { get; set; } = new MachiningToolHouse();
+        public IShellCommand PlayerCommand { get; set; } = new ListCommand();
         public HardNcEnv NcEnv { get; set; } = new HardNcEnv();
         public MillingGuide MillingGuide { get; set; } = new MillingGuide();
         public DictionaryColorGuide DictionaryColorGuide => MillingGuide.DictionaryColorGuide;
         public PacePlayer PacePlayer { get; } = new PacePlayer();
         public RuntimeApi RuntimeApi { get; } = new RuntimeApi();
+
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
+            => new XElement(XName);
     }
 
     /// <summary>The workpiece's runtime geometry and its difference to the target.</summary>
@@ -53,11 +79,50 @@ namespace Hi.MachiningProcs
     public class LocalProjectService
     {
         public MachiningProject MachiningProject { get; set; }
-        public MachiningEquipment MachiningEquipment { get; set; }
+        public string MachiningProjectPath { get; set; }
+        public MachiningEquipment MachiningEquipment => MachiningProject?.MachiningEquipment;
+        public Fixture Fixture { get => MachiningEquipment?.Fixture; set => MachiningEquipment.Fixture = value; }
+        public Workpiece Workpiece { get => MachiningEquipment?.Workpiece; set => MachiningEquipment.Workpiece = value; }
+        public IMachiningChain MachiningChain { get => MachiningEquipment?.MachiningChain; set => MachiningEquipment.MachiningChain = value; }
+        public MachiningToolHouse MachiningToolHouse => MachiningProject?.MachiningToolHouse;
         public ClStrip ClStrip { get; } = new ClStrip();
         public WorkpieceService WorkpieceService { get; } = new WorkpieceService();
         public PacePlayer PacePlayer => MachiningProject?.PacePlayer;
 
         public event MachiningProjectChangedHandler MachiningProjectChanged;
+
+        /// <summary>Opens a new project with empty parts and saves it at the path.</summary>
+        public void NewProject(string projectPath)
+        {
+            SetProject(new MachiningProject(), projectPath);
+            SaveProject();
+        }
+
+        public void LoadProject(string projectPath)
+        {
+            XFactory.Regs.TryAdd(MachiningProject.XName, (xml, baseDirectory, relFile, progress, res) => new MachiningProject());
+            string fullPath = Path.GetFullPath(projectPath);
+            SetProject(XFactory.GenByFile<MachiningProject>(Path.GetDirectoryName(fullPath), Path.GetFileName(fullPath), null), projectPath);
+        }
+
+        public void SaveProject()
+        {
+            XmlUtil.MakeXmlSourceToFile(MachiningProject, MachiningProjectPath);
+        }
+
+        public void SaveAsProject(string projectPath)
+        {
+            MachiningProjectPath = projectPath;
+            MachiningProject.BaseDirectory = Path.GetDirectoryName(Path.GetFullPath(projectPath));
+            SaveProject();
+        }
+
+        private void SetProject(MachiningProject project, string projectPath)
+        {
+            project.BaseDirectory = Path.GetDirectoryName(Path.GetFullPath(projectPath));
+            MachiningProject = project;
+            MachiningProjectPath = projectPath;
+            MachiningProjectChanged?.Invoke(project, projectPath);
+        }
     }
 }

@@ -12,11 +12,31 @@ namespace Hi.Numerical
         Heidenhain = HH,
     }
 
-    /// <summary>The controller's settings: brand and work offsets.</summary>
+    /// <summary>The controller's settings: brand, work offsets and machine limits.</summary>
     public class HardNcEnv
     {
         public CncBrand CncBrand { get; set; }
         public Dictionary<string, Vec3d> IsoCoordinateTable { get; set; } = new Dictionary<string, Vec3d>();
+
+        public double RapidFeedrate_mmdmin { get; set; }
+        public TimeSpan ToolingTime { get; set; }
+        public Box3d StrokeLimitXyz_mm { get; set; } = new Box3d { Min = new Vec3d(), Max = new Vec3d() };
+        /// <summary>Lower (member 0) and upper (member 1) limits of the rotary axes A, B, C.</summary>
+        public Box3d StrokeLimitAbc_rad { get; set; } = new Box3d { Min = new Vec3d(), Max = new Vec3d() };
+        public Vec3d MaxRotarySpeedABC_radds { get; set; } = new Vec3d();
+
+        public bool IsAxisAExisted { get; set; }
+        public bool IsAxisBExisted { get; set; }
+        public bool IsAxisCExisted { get; set; }
+
+        /// <summary>Whether rotary axis 0 (A), 1 (B) or 2 (C) exists.</summary>
+        public bool IsAxisExisted(int axis) => axis switch
+        {
+            0 => IsAxisAExisted,
+            1 => IsAxisBExisted,
+            2 => IsAxisCExisted,
+            _ => false,
+        };
     }
 
     public static class NcFlagUtil

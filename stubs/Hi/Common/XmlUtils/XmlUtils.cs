@@ -33,6 +33,9 @@ namespace Hi.Common.XmlUtils
             return (T)Default.Generate(src, baseDirectory, null, progress, res);
         }
 
+        public static T Gen<T>(XElement src, string baseDirectory, IProgress<object> progress)
+            => Gen<T>(src, baseDirectory, out _, progress, false);
+
         public static T GenByFile<T>(string baseDirectory, string relFile, IProgress<object> progress, bool printConfiguration = false, params object[] res)
         {
             string path = Path.Combine(baseDirectory ?? "", relFile);
