@@ -119,17 +119,7 @@ namespace Hi.NaviKits
     internal static class NamespaceMarker { }
 }
 
-namespace Hi.Common.PathUtils
-{
-    internal static class NamespaceMarker { }
-}
-
 namespace Hi.UniNc
-{
-    internal static class NamespaceMarker { }
-}
-
-namespace Hi.Geom.Tri3d
 {
     internal static class NamespaceMarker { }
 }

@@ -76,6 +76,7 @@ namespace Hi.Disp
     {
         public IDisplayee Displayee { get; set; }
 
+        public void SetViewToHomeView() { }
         public void SetViewToIsometricView() { }
         public void SetViewToFrontView() { }
         public void SetViewToRightView() { }

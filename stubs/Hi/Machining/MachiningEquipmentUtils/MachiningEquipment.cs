@@ -34,6 +34,7 @@ namespace Hi.Machining.MachiningEquipmentUtils
         /// <summary>Without kinematics, a work offset stands where it is given.</summary>
         public Vec3d GetIsoCoordinatePosition(Vec3d isoCoordinate) => isoCoordinate;
         public Vec3d GetMachinePositionAtTableBuckleZero() => Vec3d.Zero;
+        public Vec3d GetMachinePositionAtProgramZero() => Vec3d.Zero;
     }
 
     public class MachiningTool : IDisplayee, IGetAnchor
