@@ -10,9 +10,6 @@ namespace HiMech.MechCom
     internal static class NamespaceMarker { }
 }
 
-
-
-
 namespace HiCbtr.Common
 {
     internal static class NamespaceMarker { }
@@ -108,7 +105,6 @@ namespace Hi.Mech.Mechs
     internal static class NamespaceMarker { }
 }
 
-
 namespace Hi.Motion.MotionUtilities
 {
     internal static class NamespaceMarker { }
@@ -124,10 +120,6 @@ namespace Hi.UniNc
     internal static class NamespaceMarker { }
 }
 
-namespace Hi.Milling
-{
-    internal static class NamespaceMarker { }
-}
 
 namespace Hi.Milling.Workpieces
 {

@@ -23,12 +23,13 @@ namespace Hi.MachiningProcs
         public void Wait() { }
     }
 
-    /// <summary>The simulated steps of a run; the stand-in holds those it is given.</summary>
+    /// <summary>The simulated steps of a run; the stand-in simulates none.</summary>
     public class RuntimeApi
     {
-        public List<MachiningStep> Steps { get; } = new List<MachiningStep>();
-        public int StepCount => Steps.Count;
-        public MachiningStep GetMillingStep(int index) => Steps[index];
+        private readonly List<MachiningStep> steps = new List<MachiningStep>();
+
+        public int StepCount => steps.Count;
+        public MachiningStep GetMillingStep(int index) => steps[index];
         public void OptimizeToFiles(string pathPattern) { }
     }
 

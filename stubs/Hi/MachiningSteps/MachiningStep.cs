@@ -154,8 +154,8 @@ namespace Hi.MachiningSteps
         /// <summary>The pairs of colliding objects, or null when nothing collides.</summary>
         public List<(string, string)> CollidedKeyPairs { get; set; }
 
-        public NcOptOption NcOptOption { get; set; } = new NcOptOption();
+        private readonly NcOptOption ncOptOption = new NcOptOption();
 
-        public void UpdateNcOptOption(Action<NcOptOption> update) => update(NcOptOption);
+        public void UpdateNcOptOption(Action<NcOptOption> update) => update(ncOptOption);
     }
 }

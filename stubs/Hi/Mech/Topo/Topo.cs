@@ -14,23 +14,18 @@ namespace Hi.Mech.Topo
     {
     }
 
-    /// <summary>A named frame of an assembly; draws nothing.</summary>
+    /// <summary>A frame of an assembly; draws nothing.</summary>
     public class Anchor : IAnchoredDisplayee, IGetAnchor
     {
-        public string Name { get; set; }
-        public Asmb Asmb { get; set; }
-
         public Anchor GetAnchor() => this;
         public void Display(Bind bind) { }
         public void ExpandToBox3d(Box3d dst) { }
     }
 
-    /// <summary>An assembly of anchors.</summary>
+    /// <summary>An assembly of anchors; the stand-in's assemblies hold none.</summary>
     public class Asmb
     {
-        public List<Anchor> Anchors { get; } = new List<Anchor>();
-
-        public IEnumerable<Anchor> DescendantAnchors() => Anchors;
+        public IEnumerable<Anchor> DescendantAnchors() => [];
 
         public void Display(Bind bind, Anchor root, params IAnchoredDisplayee[] displayees) { }
 
