@@ -21,7 +21,7 @@ public class CoordinateEntryTests
         entry.ExpandToBox3d(box);
         Assert.Equal((1, 2, 3), (box.Max.X, box.Max.Y, box.Max.Z));
 
-        entry.IsoCoordinateId = "G55";
+        entry.IsoCoordinateId = "G54.1";
         var untouched = new Box3d();
         entry.ExpandToBox3d(untouched);
         Assert.True(double.IsPositiveInfinity(untouched.Min.X));

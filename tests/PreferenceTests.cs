@@ -1,6 +1,7 @@
 using System.Xml.Linq;
 using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
+using Hi.NcMech.Fixtures;
 using HiNC_2025_win_desktop.Environments;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -31,6 +32,9 @@ public class PreferenceTests : IDisposable
         service.UserConfig.GraphicCacheUpperLimitMb = 800;
         service.UserConfig.DisplayedStepPresentKeyList = ["LineNo", "ToolId"];
         service.UserConfig.PlayerDivConfig.ForceCycleLineDiv = true;
+        // As FixturePage does: its displayee edits the options in the preferences' config.
+        new FixtureEditorDisplayee { Config = service.UserConfig.FixtureSetupDisplayeeConfig }.ShowTableBuckle = false;
+        service.UserConfig.EquipmentWorkpieceSetupDisplayeeConfig.ShowProgramZeroAnchor = false;
 
         service.SaveUserConfig();
         UserConfig read = ReadBack(path);
@@ -40,6 +44,10 @@ public class PreferenceTests : IDisposable
         Assert.Equal(800, read.GraphicCacheUpperLimitMb);
         Assert.Equal(["LineNo", "ToolId"], read.DisplayedStepPresentKeyList);
         Assert.True(read.PlayerDivConfig.ForceCycleLineDiv);
+        Assert.False(read.FixtureSetupDisplayeeConfig.ShowTableBuckle);
+        Assert.True(read.FixtureSetupDisplayeeConfig.ShowGeomAnchor);
+        Assert.False(read.EquipmentWorkpieceSetupDisplayeeConfig.ShowProgramZeroAnchor);
+        Assert.True(read.EquipmentWorkpieceSetupDisplayeeConfig.ShowFixtureBuckle);
     }
 
     [Fact]
@@ -58,6 +66,8 @@ public class PreferenceTests : IDisposable
     public void DisplayedStepPropertiesKeepTheUsersOrderAndDropUnknownKeys()
     {
         var service = new UserService(NullLogger.Instance);
+        // Every default key names a presented step property.
+        Assert.Equal(service.UserConfig.DisplayedStepPresentKeyList, service.DisplayedStepPresentAccessList.Select(p => p.Key));
         service.UserConfig.DisplayedStepPresentKeyList = ["ToolId", "NoSuchProperty", "LineNo"];
 
         Assert.Equal(["ToolId", "LineNo"], service.DisplayedStepPresentAccessList.Select(p => p.Key));

@@ -26,7 +26,7 @@ namespace Hi.Common
         private readonly object locker = new();
         private CancellationTokenSource cancellation = new();
         private Action<CancellationToken> pending;
-        private Task running = Task.CompletedTask;
+        private bool looping;
 
         public LooseRunner(ILogger logger)
         {
@@ -37,10 +37,12 @@ namespace Hi.Common
         {
             lock (locker)
             {
-                bool idle = pending == null && running.IsCompleted;
                 pending = action;
-                if (idle)
-                    running = Task.Run(Loop);
+                if (!looping)
+                {
+                    looping = true;
+                    Task.Run(Loop);
+                }
             }
         }
 
@@ -54,7 +56,10 @@ namespace Hi.Common
                     action = pending;
                     pending = null;
                     if (action == null || cancellation.IsCancellationRequested)
+                    {
+                        looping = false;
                         return;
+                    }
                 }
                 try
                 {

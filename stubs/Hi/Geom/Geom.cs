@@ -1,6 +1,5 @@
 // Stand-in for the engine's geometry types (Hi.Geom): the vector and box arithmetic that is called
-// does its real work; shapes are plain data, mesh to an empty Stl and write plain XML.
-using System.Globalization;
+// does its real work; shapes are plain data, mesh to an empty Stl and write and read plain XML.
 using System.Xml.Linq;
 using Hi.Common.XmlUtils;
 using Hi.Disp;
@@ -85,8 +84,7 @@ namespace Hi.Geom
 
         public Stl GetStl() => new Stl();
 
-        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-            => new XElement(nameof(Box3d), GeomXml.Of(nameof(Min), Min), GeomXml.Of(nameof(Max), Max));
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     public interface IExpandToBox3d
@@ -142,9 +140,7 @@ namespace Hi.Geom
 
         public Stl GetStl() => new Stl();
 
-        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-            => new XElement(nameof(Cylindroid), PairZrs.Select(p => new XElement(nameof(PairZr),
-                new XAttribute(nameof(PairZr.Z), p.Z), new XAttribute(nameof(PairZr.R), p.R))));
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>A cylinder of a given full length whose radius comes from its bound.</summary>
@@ -162,14 +158,7 @@ namespace Hi.Geom
 
         public Stl GetStl() => new Stl();
 
-        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-        {
-            PairZr bound = getBound?.Invoke();
-            return new XElement(nameof(ExtendedCylinder),
-                new XElement(nameof(FullLength), FullLength),
-                bound == null ? null : new XElement(nameof(PairZr),
-                    new XAttribute(nameof(PairZr.Z), bound.Z), new XAttribute(nameof(PairZr.R), bound.R)));
-        }
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>A union of shapes.</summary>
@@ -182,9 +171,7 @@ namespace Hi.Geom
         /// <summary>The stand-in keeps no mesh cache.</summary>
         public void CleanStlCache() { }
 
-        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-            => new XElement(nameof(GeomCombination),
-                StlSources.Select(s => s?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>A shape placed by a transformer.</summary>
@@ -195,17 +182,13 @@ namespace Hi.Geom
 
         public Stl GetStl() => new Stl();
 
-        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-            => new XElement(nameof(TransformationGeom),
-                new XElement(nameof(Geom), (Geom as IMakeXmlSource)?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)),
-                Transformer == null ? null : new XElement(nameof(Transformer),
-                    new XAttribute("Type", Transformer.GetType().Name),
-                    string.Join(",", Transformer.GetMat().m.Select(v => v.ToString("R", CultureInfo.InvariantCulture)))));
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>A shape read from an STL file; the stand-in reads no triangles from it.</summary>
     public class StlFile : IStlSource
     {
+        [NonSerialized]
         private Stl stl;
 
         public string SourceFile { get; set; }
@@ -219,8 +202,7 @@ namespace Hi.Geom
         /// <summary>Null until the file is loaded.</summary>
         public Stl GetStl() => stl;
 
-        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-            => new XElement(nameof(StlFile), new XElement(nameof(SourceFile), SourceFile));
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>Shows a mesh; draws nothing.</summary>
@@ -256,11 +238,5 @@ namespace Hi.Geom
     {
         public static double ToRad(double deg) => deg * Math.PI / 180;
         public static double ToDeg(double rad) => rad * 180 / Math.PI;
-    }
-
-    internal static class GeomXml
-    {
-        internal static XElement Of(string name, Vec3d v)
-            => new XElement(name, new XAttribute("X", v.X), new XAttribute("Y", v.Y), new XAttribute("Z", v.Z));
     }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the engine's Hi.Machining types: the tool house (tools by id) and the cutters;
 // plain data, no cutting.
+using System.Xml.Linq;
+using Hi.Common.XmlUtils;
 using Hi.Geom;
 using Hi.Mech.Topo;
 using Hi.Milling.MillingTools;
@@ -12,7 +14,7 @@ namespace Hi.Machining
     }
 
     /// <summary>A cutter given by free geometry: a strut and a shaper.</summary>
-    public class FreeformRemover : ICutter
+    public class FreeformRemover : ICutter, IMakeXmlSource
     {
         public string Name { get; set; }
         public string Note { get; set; }
@@ -25,10 +27,11 @@ namespace Hi.Machining
         public ITransformer GeomToHolderTransformer { get; set; }
 
         public void ClearCache() { }
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>The tools of a project, each under its tool id.</summary>
-    public class MachiningToolHouse
+    public class MachiningToolHouse : IMakeXmlSource
     {
         private readonly Dictionary<int, MillingTool> tools = new Dictionary<int, MillingTool>();
 
@@ -40,5 +43,6 @@ namespace Hi.Machining
 
         public bool ContainsKey(int toolId) => tools.ContainsKey(toolId);
         public bool Remove(int toolId) => tools.Remove(toolId);
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 }

@@ -44,8 +44,7 @@ namespace Hi.MachiningProcs
     /// </summary>
     public class MachiningProject : IMakeXmlSource
     {
-        public static string XName => nameof(MachiningProject);
-
+        [field: NonSerialized]
         public string BaseDirectory { get; set; }
         public MachiningEquipment MachiningEquipment { get; set; } = new MachiningEquipment
         {
@@ -57,13 +56,16 @@ namespace Hi.MachiningProcs
         public MachiningToolHouse MachiningToolHouse { get; set; } = new MachiningToolHouse();
         public IShellCommand PlayerCommand { get; set; } = new ListCommand();
         public HardNcEnv NcEnv { get; set; } = new HardNcEnv();
+        [field: NonSerialized]
         public MillingGuide MillingGuide { get; set; } = new MillingGuide();
         public DictionaryColorGuide DictionaryColorGuide => MillingGuide.DictionaryColorGuide;
+        [field: NonSerialized]
         public PacePlayer PacePlayer { get; } = new PacePlayer();
+        [field: NonSerialized]
         public RuntimeApi RuntimeApi { get; } = new RuntimeApi();
 
-        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-            => new XElement(XName);
+        /// <summary>Writes the equipment, tool house, NC environment and player command.</summary>
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>The workpiece's runtime geometry and its difference to the target.</summary>
@@ -79,6 +81,10 @@ namespace Hi.MachiningProcs
     /// <summary>Holds the open project and its parts.</summary>
     public class LocalProjectService
     {
+        /// <summary>The context the service was created on (the UI thread's); project changes are
+        /// raised there, or on the calling thread when there is none.</summary>
+        private readonly SynchronizationContext context = SynchronizationContext.Current;
+
         public MachiningProject MachiningProject { get; set; }
         public string MachiningProjectPath { get; set; }
         public MachiningEquipment MachiningEquipment => MachiningProject?.MachiningEquipment;
@@ -101,7 +107,6 @@ namespace Hi.MachiningProcs
 
         public void LoadProject(string projectPath)
         {
-            XFactory.Regs.TryAdd(MachiningProject.XName, (xml, baseDirectory, relFile, progress, res) => new MachiningProject());
             string fullPath = Path.GetFullPath(projectPath);
             SetProject(XFactory.GenByFile<MachiningProject>(Path.GetDirectoryName(fullPath), Path.GetFileName(fullPath), null), projectPath);
         }
@@ -123,7 +128,10 @@ namespace Hi.MachiningProcs
             project.BaseDirectory = Path.GetDirectoryName(Path.GetFullPath(projectPath));
             MachiningProject = project;
             MachiningProjectPath = projectPath;
-            MachiningProjectChanged?.Invoke(project, projectPath);
+            if (context == null)
+                MachiningProjectChanged?.Invoke(project, projectPath);
+            else
+                context.Send(_ => MachiningProjectChanged?.Invoke(project, projectPath), null);
         }
     }
 }

@@ -20,6 +20,8 @@ namespace Hi.MachiningSteps
         public string LineText { get; set; }
         [Present(Name = "FlagsText")]
         public string FlagsText { get; set; }
+        [Present(Name = "EndTimecode")]
+        public TimeSpan EndTimecode { get; set; }
         [Present(Name = "AccumulatedTime")]
         public TimeSpan AccumulatedTime { get; set; }
         [Present(Name = "StepDuration")]

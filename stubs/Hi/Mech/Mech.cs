@@ -1,5 +1,7 @@
 // Stand-in for the engine's mechanism types (Hi.Mech): no kinematics.
+using System.Xml.Linq;
 using Hi.Common;
+using Hi.Common.XmlUtils;
 using Hi.Mech.Topo;
 
 namespace Hi.Mech
@@ -10,7 +12,7 @@ namespace Hi.Mech
     }
 
     /// <summary>A machine tool's chain of axes, as a named holder of its anchors.</summary>
-    public class MachiningChain : IMachiningChain, INameNote
+    public class MachiningChain : IMachiningChain, INameNote, IMakeXmlSource
     {
         public string Name { get; set; }
         public string Note { get; set; }
@@ -20,5 +22,6 @@ namespace Hi.Mech
 
         public Anchor GetAnchor() => anchor;
         public IGetAnchor GetTableBuckle() => tableBuckle;
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 }

@@ -16,7 +16,9 @@ namespace Hi.Numerical
     public class HardNcEnv
     {
         public CncBrand CncBrand { get; set; }
-        public Dictionary<string, Vec3d> IsoCoordinateTable { get; set; } = new Dictionary<string, Vec3d>();
+        /// <summary>The ISO work offsets; a new environment holds G54 to G59 at zero.</summary>
+        public Dictionary<string, Vec3d> IsoCoordinateTable { get; set; }
+            = Enumerable.Range(54, 6).ToDictionary(g => $"G{g}", g => new Vec3d());
 
         public double RapidFeedrate_mmdmin { get; set; }
         public TimeSpan ToolingTime { get; set; }

@@ -63,7 +63,7 @@ namespace Hi.ShellCommands
         public bool EnableReadRuntimeGeom { get; set; }
         /// <summary>Relative to the project's base directory, or absolute.</summary>
         public string RuntimeGeomFile { get; set; }
-        public IMachiningMotionResolution MachiningMotionResolution { get; set; }
+        public IMachiningMotionResolution MachiningMotionResolution { get; set; } = new FeedPerCycleMachiningMotionResolution();
     }
 
     public class NcOptOptionCommand : IShellCommand

@@ -20,7 +20,8 @@ namespace Hi.Common.XmlUtils
 
     public class XFactory
     {
-        public static XFactory Default { get; } = new XFactory();
+        /// <summary>Holds a reader for each stand-in type that writes itself as plain XML.</summary>
+        public static XFactory Default { get; } = PlainXml.RegisterAll(new XFactory());
 
         /// <summary>The default factory's generators.</summary>
         public static Dictionary<string, XGenerator> Regs => Default.Generators;

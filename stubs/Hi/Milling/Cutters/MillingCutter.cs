@@ -1,5 +1,7 @@
 // Stand-in for the engine's milling cutter (Hi.Milling.Cutters): plain data that the tool house
 // panels edit; no shape, mass or chip-thickness model.
+using System.Xml.Linq;
+using Hi.Common.XmlUtils;
 using Hi.Geom;
 using Hi.Machining;
 using Hi.MillingForces.Fittings;
@@ -7,7 +9,7 @@ using Hi.Physics;
 
 namespace Hi.Milling.Cutters
 {
-    public class MillingCutter : ICutter
+    public class MillingCutter : ICutter, IMakeXmlSource
     {
         /// <summary>An insert cutter is not integral, so <see cref="NotIntegral"/> names the same value as <see cref="Insert"/>.</summary>
         public enum IntegralModeEnum
@@ -57,5 +59,6 @@ namespace Hi.Milling.Cutters
 
         /// <summary>No mass model: the guess is the mass the cutter already has.</summary>
         public double GetGuessShankMass_g() => ShankMass_g;
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 }

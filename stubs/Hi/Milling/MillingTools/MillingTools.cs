@@ -1,5 +1,7 @@
 // Stand-in for the engine's milling tool (Hi.Milling.MillingTools): a cutter on a holder, plain
 // data; the editor's scene draws nothing.
+using System.Xml.Linq;
+using Hi.Common.XmlUtils;
 using Hi.Disp;
 using Hi.Geom;
 using Hi.Machining;
@@ -8,7 +10,7 @@ using Hi.NcMech.Holders;
 
 namespace Hi.Milling.MillingTools
 {
-    public class MillingTool
+    public class MillingTool : IMakeXmlSource
     {
         public string Note { get; set; }
         /// <summary>The engine's summary of the tool; the stand-in has none.</summary>
@@ -23,8 +25,10 @@ namespace Hi.Milling.MillingTools
         public double ExposedCutterHeight_mm { get; set; }
         public double PreservedDistanceBetweenFluteAndSpindleNose_mm { get; set; }
 
-        /// <summary>A copy of the tool's own values; the copy shares the cutter and holder objects.</summary>
-        public object Duplicate() => MemberwiseClone();
+        /// <summary>A copy of the tool with a cutter and holder of its own.</summary>
+        public object Duplicate() => PlainXml.Read(PlainXml.Write(this));
+
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>The tool editor's scene; draws nothing.</summary>

@@ -1,5 +1,7 @@
 // Stand-in for the engine's tool holders (Hi.NcMech.Holders): plain data; no shape is built and
 // nothing is drawn.
+using System.Xml.Linq;
+using Hi.Common.XmlUtils;
 using Hi.Geom;
 using Hi.Geom.Resolution;
 using Hi.Mech.Topo;
@@ -12,7 +14,7 @@ namespace Hi.NcMech.Holders
     }
 
     /// <summary>A holder turned from a cylindroid profile.</summary>
-    public class CylindroidHolder : IHolder
+    public class CylindroidHolder : IHolder, IMakeXmlSource
     {
         public string Name { get; set; }
         public string Note { get; set; }
@@ -24,10 +26,11 @@ namespace Hi.NcMech.Holders
         /// <summary>The stand-in derives nothing from the cylindroid.</summary>
         public void UpdateByCylindroid() { }
         public void ClearCache() { }
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>A holder of any geometry, placed on the spindle and the cutter by transformers.</summary>
-    public class FreeformHolder : IHolder
+    public class FreeformHolder : IHolder, IMakeXmlSource
     {
         public string Name { get; set; }
         public string Note { get; set; }
@@ -41,6 +44,7 @@ namespace Hi.NcMech.Holders
         /// <summary>The stand-in derives nothing from the geometry.</summary>
         public void UpdateByGeom() { }
         public void ClearCache() { }
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>The holder part of the tool editor's scene.</summary>

@@ -15,7 +15,7 @@ using Hi.Physics;
 
 namespace Hi.NcMech.Workpieces
 {
-    public class Workpiece : IGetAnchor
+    public class Workpiece : IGetAnchor, IMakeXmlSource
     {
         public Asmb Asmb { get; set; } = new Asmb();
         public Anchor ProgramZeroAnchor { get; set; } = new Anchor();
@@ -32,6 +32,7 @@ namespace Hi.NcMech.Workpieces
         private readonly Anchor anchor = new Anchor();
 
         public Anchor GetAnchor() => anchor;
+        public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly) => PlainXml.Write(this);
     }
 
     /// <summary>The workpiece editor's scene; draws nothing.</summary>
@@ -62,8 +63,10 @@ namespace Hi.NcMech.Workpieces
 
         public WorkpieceEditorDisplayeeConfig() { }
 
+        /// <summary>Reads its own element, inside the wrapper element it is given.</summary>
         public WorkpieceEditorDisplayeeConfig(XElement src)
         {
+            src = src?.Element(nameof(WorkpieceEditorDisplayeeConfig));
             src?.Element(nameof(ShowGeomAnchor))?.Value.SelfInvoke(v => ShowGeomAnchor = XmlConvert.ToBoolean(v));
             src?.Element(nameof(ShowProgramZeroAnchor))?.Value.SelfInvoke(v => ShowProgramZeroAnchor = XmlConvert.ToBoolean(v));
             src?.Element(nameof(ShowFixtureBuckle))?.Value.SelfInvoke(v => ShowFixtureBuckle = XmlConvert.ToBoolean(v));
