@@ -117,6 +117,7 @@ namespace HiNC_2025_win_desktop {
             // raised there reach the checkbox and label bindings.
             DataContext = this;
             InitializePreferenceSettings();
+            UpdateProjectPath();
 
             // Initialize version display
             OnPropertyChanged(nameof(HiAPIVersion));
@@ -456,6 +457,7 @@ namespace HiNC_2025_win_desktop {
 
                 if (dialog.ShowDialog() == true) {
                     LocalProjectService.SaveAsProject(dialog.FileName);
+                    UpdateProjectPath();
                     var successMessage = Application.Current.TryFindResource("Dialog_SaveProjectAs_Success") as string ?? "Project saved successfully to {0}";
                     _logger.LogInformation(string.Format(successMessage, dialog.FileName));
                 }
