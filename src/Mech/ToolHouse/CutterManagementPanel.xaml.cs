@@ -28,8 +28,8 @@ public partial class CutterManagementPanel : UserControl, INotifyPropertyChanged
     private FreeformRemoverPanel _freeformRemoverPanel;
     private string _baseDirectory;
     /// <summary>
-    /// Pushed to the milling panel only; the object management button and the freeform panel keep
-    /// the value they got at construction.
+    /// Pushed to the object management button and the milling panel; the freeform panel keeps the
+    /// value it got at construction.
     /// </summary>
     public string BaseDirectory
     {
@@ -37,6 +37,7 @@ public partial class CutterManagementPanel : UserControl, INotifyPropertyChanged
         set
         {
             _baseDirectory = value;
+            ObjectManagementButton.BaseDirectory = value;
             if (_millingCutterPanel != null)
             {
                 _millingCutterPanel.BaseDirectory = value;

@@ -126,6 +126,7 @@ public partial class StickToolPanel : UserControl, INotifyPropertyChanged
         if (obj is MillingTool tool)
         {
             MillingTool = tool;
+            OnToolChanged?.Invoke();
         }
     }
 
@@ -134,6 +135,7 @@ public partial class StickToolPanel : UserControl, INotifyPropertyChanged
         if (obj is MillingTool tool)
         {
             MillingTool = tool;
+            OnToolChanged?.Invoke();
         }
     }
 

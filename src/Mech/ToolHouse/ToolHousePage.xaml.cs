@@ -38,7 +38,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
         public MachiningProject MachiningProject => MachiningProjectService?.MachiningProject;
 
         // 当前目录，用于加载刀具预设
-        public string BaseDirectory { get; set; }
+        public string BaseDirectory { get => StickToolPanel.BaseDirectory; set => StickToolPanel.BaseDirectory = value; }
 
         // 当前刀库
         private MachiningToolHouse _toolHouse;
@@ -50,7 +50,10 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
             set
             {
                 // Every assignment rebuilds the list, even when the same house is set again.
+                // The shown house is the project's, so a loaded house becomes the project's too.
                 _toolHouse = value;
+                if (MachiningProject != null)
+                    MachiningProject.MachiningToolHouse = value;
                 OnPropertyChanged(nameof(ToolHouse));
                 UpdateToolList();
             }
@@ -210,7 +213,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
                 // each tool once.
                 foreach (int id in Enumerable.Range(1, 1000).Where(k => pastedToolHouse.ContainsKey(k)).ToList())
                 {
-                    _toolHouse[nextToolId] = pastedToolHouse[id];
+                    _toolHouse[nextToolId] = pastedToolHouse[id].Duplicate() as MillingTool;
                     nextToolId++;
                 }
                 
@@ -233,6 +236,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
                         // The panel's tool instance replaces the one stored under the selected id.
                         // The row note and the preview are then refreshed from it.
                         ToolHouse[selectedToolId.Value] = StickToolPanel.MillingTool;
+                        ((ToolViewModel)ToolListDataGrid.SelectedItem).Tool = _selectedTool = StickToolPanel.MillingTool;
 
                         // 更新对应的 ToolViewModel
                         UpdateSelectedToolNote();
@@ -277,6 +281,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
                     }
                 }
             }
+            UpdateSelectionStatus();
         }
 
         // 内部方法：获取刀具的显示备注
@@ -430,7 +435,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
             try
             {
                 // 检查是否是刀号列
-                if (e.Column.Header.ToString() == GetResource("ToolHouse_ToolID"))
+                if (e.EditAction == DataGridEditAction.Commit && e.Column.Header?.ToString() == GetResource("ToolHouse_ToolID"))
                 {
                     // 获取编辑后的值
                     if (e.EditingElement is TextBox editTextBox)
