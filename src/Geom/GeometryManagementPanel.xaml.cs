@@ -352,6 +352,7 @@ namespace HiNC_2025_win_desktop.Geom
                         }
                         break;
                 }
+                UpdateConversionButton();
             }
             catch (Exception ex)
             {

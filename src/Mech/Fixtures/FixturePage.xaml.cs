@@ -141,6 +141,7 @@ public partial class FixturePage : UserControl, IDisposable
                 _logger.LogError(ex, "{Message}", ex.Message);
             }
         };
+        GeometryManagementControl.BaseDirectory = MachiningProject?.BaseDirectory;
         GeometryManagementControl.UpdateUI();
 
         // 初始化工件变换器控件

@@ -216,6 +216,7 @@ public partial class WorkpiecePage : UserControl,IDisposable
             }
         };
         RawRuntimeGeometryControl.BaseDirectory = MachiningProject?.BaseDirectory;
+        RawGeometryManagementControl.BaseDirectory = MachiningProject?.BaseDirectory;
 
         // The initial combo box selection follows the type of the loaded raw geometry. A
         // CubeTreeFile means runtime geometry; anything else, including null, means common
@@ -314,6 +315,7 @@ public partial class WorkpiecePage : UserControl,IDisposable
                 _logger.LogError(ex,"{Message}",ex.Message);
             }
         };
+        TargetGeometryManagementControl.BaseDirectory = MachiningProject?.BaseDirectory;
         TargetGeometryManagementControl.UpdateUI();
 
         GeomToFixtureTransformerControl.GetTransformerFunc = () => Workpiece?.WorkpieceGeomToFixtureBuckleTransformer;
