@@ -339,6 +339,7 @@ public partial class NcFileCommandPanel : UserControl
                 SetEditorReadOnly(true);
                 string headerTemplate = Application.Current.FindResource(nameof(Translations.NcFile_NCCodePreview)) as string;
                 EditorGroupBox.Header = string.Format(headerTemplate, maxLines);
+                EditorGroupBox.IsEnabled = true;
             }
             else
             {
