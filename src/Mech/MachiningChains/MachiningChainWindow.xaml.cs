@@ -21,32 +21,13 @@ public partial class MachiningChainWindow : Window
 
     this.MachiningProjectService = projectService;
     this.UserService = appService;
-    this.Loaded += OnLoaded;
-    this.Unloaded += OnUnloaded;
+    // The window is a singleton that hides on close, so each project change hands the accessors
+    // again: the page then shows the new chain and opens its dialogs in the new project's folder.
+    projectService.MachiningProjectChanged += ( project, path ) => HandAccessors();
+    HandAccessors();
   }
 
-  /// <summary>
-  /// Loaded can fire more than once; removing the handler before adding it keeps a single
-  /// subscription. Hiding the window does not unload it, so a project change while it is hidden
-  /// still reaches the page.
-  /// </summary>
-  private void OnLoaded( object sender, RoutedEventArgs e )
-  {
-    this.MachiningProjectService!.MachiningProjectChanged -= OnServiceProjectChanged;
-    this.MachiningProjectService.MachiningProjectChanged += OnServiceProjectChanged;
-    OnServiceProjectChanged( this.MachiningProject, this.MachiningProjectService.MachiningProjectPath );
-  }
-
-  private void OnUnloaded( object sender, RoutedEventArgs e )
-  {
-    this.MachiningProjectService!.MachiningProjectChanged -= OnServiceProjectChanged;
-  }
-
-  /// <summary>
-  /// Hands the accessors again on each project change, so the page refreshes its base directory
-  /// and shows the new project's chain.
-  /// </summary>
-  private void OnServiceProjectChanged( MachiningProject? project, string? path )
+  private void HandAccessors()
   {
     // Getter and setter both assume the service is set; the constructor always assigns it before
     // this call.
