@@ -60,9 +60,9 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        // RealTime priority can starve keyboard and system input; lowering this thread to Normal
-        // keeps the UI thread from competing at that level.
-        Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.RealTime;//主优先级,非必，可导致键盘被占用系统死机！！！
+        // High, not RealTime: a RealTime process outranks system input even from its Normal
+        // threads, which can starve the keyboard and freeze the machine.
+        Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.High;//主优先级,非必
         Thread.CurrentThread.Priority = ThreadPriority.Normal;
 
         base.OnStartup(e);
@@ -129,10 +129,11 @@ public partial class App : Application
         mainWindow.Show();
 
         // Teardown order matters: the host stops and is disposed before Serilog is flushed, so
-        // shutdown messages still reach the sinks.
-        Exit += async (s, args) =>
+        // shutdown messages still reach the sinks. The handler waits for the host to stop, since
+        // the process ends once Exit returns.
+        Exit += (s, args) =>
         {
-            await _host.StopAsync();
+            _host.StopAsync().GetAwaiter().GetResult();
             _host.Dispose();
             LocalApp.AppEnd();
             Log.CloseAndFlush();

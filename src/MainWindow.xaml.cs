@@ -196,6 +196,10 @@ namespace HiNC_2025_win_desktop {
             GraphicCacheUpperLimitTextBox.TextChanged += OnGraphicCacheLimitChanged;
             GraphicCacheValueTextBox.TextChanged += OnGraphicCacheValueChanged;
             GraphicCacheSlider.ValueChanged += OnGraphicCacheSliderChanged;
+            // Values clamped while the user types are written back once the box loses focus.
+            GraphicCacheLowerLimitTextBox.LostKeyboardFocus += (s, e) => GraphicCacheLowerLimitTextBox.Text = UserService.UserConfig.GraphicCacheLowerLimitMb.ToString();
+            GraphicCacheUpperLimitTextBox.LostKeyboardFocus += (s, e) => GraphicCacheUpperLimitTextBox.Text = UserService.UserConfig.GraphicCacheUpperLimitMb.ToString();
+            GraphicCacheValueTextBox.LostKeyboardFocus += (s, e) => GraphicCacheValueTextBox.Text = UserService.UserConfig.GraphicCacheMb.ToString("F0");
         }
 
         void OnLanguageChanged(object sender, RoutedEventArgs e) {
@@ -230,6 +234,8 @@ namespace HiNC_2025_win_desktop {
                         limitValue = 0;
                         textBox.Text = "0";
                     }
+                    // A lower limit above the upper limit is stored as the upper limit.
+                    limitValue = Math.Min(limitValue, UserService.UserConfig.GraphicCacheUpperLimitMb);
                     UserService.UserConfig.GraphicCacheLowerLimitMb = limitValue;
                     GraphicCacheSlider.Minimum = limitValue;
 
@@ -241,10 +247,11 @@ namespace HiNC_2025_win_desktop {
                     UserService.LooseSaveUserConfig();
                 } else if (textBox == GraphicCacheUpperLimitTextBox) {
                     // The upper limit cannot go below the stored lower limit. For example, with a
-                    // lower limit of 200, typing 50 stores 200 and rewrites the box to "200".
+                    // lower limit of 200, typing 50 stores 200; the box shows "200" once it loses
+                    // focus, so typing "1000" digit by digit is not cut short at its first digit.
                     if (limitValue < UserService.UserConfig.GraphicCacheLowerLimitMb) {
                         limitValue = UserService.UserConfig.GraphicCacheLowerLimitMb;
-                        textBox.Text = limitValue.ToString();
+                        if (!textBox.IsKeyboardFocused) textBox.Text = limitValue.ToString();
                     }
                     UserService.UserConfig.GraphicCacheUpperLimitMb = limitValue;
                     GraphicCacheSlider.Maximum = limitValue;
@@ -271,7 +278,8 @@ namespace HiNC_2025_win_desktop {
                     // Enforce limits
                     if (value < UserService.UserConfig.GraphicCacheLowerLimitMb) {
                         value = UserService.UserConfig.GraphicCacheLowerLimitMb;
-                        GraphicCacheValueTextBox.Text = value.ToString("F0");
+                        // While the user types, the partial value stays in the box.
+                        if (!GraphicCacheValueTextBox.IsKeyboardFocused) GraphicCacheValueTextBox.Text = value.ToString("F0");
                     } else if (value > UserService.UserConfig.GraphicCacheUpperLimitMb) {
                         value = UserService.UserConfig.GraphicCacheUpperLimitMb;
                         GraphicCacheValueTextBox.Text = value.ToString("F0");
@@ -292,7 +300,9 @@ namespace HiNC_2025_win_desktop {
             // 149.
             var roundedValue = Math.Round(e.NewValue);
             UserService.UserConfig.GraphicCacheMb = (int)roundedValue;
-            GraphicCacheValueTextBox.Text = UserService.UserConfig.GraphicCacheMb.ToString("F0");
+            // A value typed into the box moves the slider without rewriting what is being typed.
+            if (!GraphicCacheValueTextBox.IsKeyboardFocused)
+                GraphicCacheValueTextBox.Text = UserService.UserConfig.GraphicCacheMb.ToString("F0");
             UserService.LooseSaveUserConfig();
         }
 
@@ -390,9 +400,10 @@ namespace HiNC_2025_win_desktop {
             try {
                 // Loading runs off the UI thread so the window stays responsive. A load failure is
                 // logged by CatchExceptions and not rethrown, so the path display and the toolbar
-                // below are still refreshed.
+                // below are still refreshed, but no success is logged.
+                bool loaded = true;
                 await ExceptionUtil.CatchExceptions(
-                    Task.Run(() => LocalProjectService.LoadProject(filePath)), ex => _logger.LogError(ex, "{Component} load project failed.", "MainWindow")
+                    Task.Run(() => LocalProjectService.LoadProject(filePath)), ex => { loaded = false; _logger.LogError(ex, "{Component} load project failed.", "MainWindow"); }
                 );
 
                 UpdateProjectPath();
@@ -405,7 +416,7 @@ namespace HiNC_2025_win_desktop {
                 );
 
                 var successMessage = Application.Current.TryFindResource("Dialog_LoadProject_Success") as string ?? "Project loaded successfully from {0}";
-                _logger.LogInformation(string.Format(successMessage, filePath));
+                if (loaded) _logger.LogInformation(string.Format(successMessage, filePath));
             } catch (Exception ex) {
                 _logger.LogError(ex, "{Message}", ex.Message);
             }

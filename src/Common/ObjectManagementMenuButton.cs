@@ -43,7 +43,7 @@ public partial class ObjectManagementMenuButton : UserControl, INotifyPropertyCh
 	
 	public static readonly DependencyProperty FileDescriptionProperty = DependencyProperty.Register(
 		nameof(FileDescription), typeof(string), typeof(ObjectManagementMenuButton),
-		new PropertyMetadata("XML Files (*.xml)|*.xml"));
+		new PropertyMetadata(null));
 	
 	public static readonly DependencyProperty LoadTypeProperty = DependencyProperty.Register(
 		nameof(LoadType), typeof(Type), typeof(ObjectManagementMenuButton),
@@ -170,12 +170,13 @@ public partial class ObjectManagementMenuButton : UserControl, INotifyPropertyCh
 			
 		// Polls every 500 ms because the object returned by TargetObjectGetter can change without
 		// the getter delegate itself changing, which would not raise the property-changed
-		// callback.
+		// callback. It polls only while the control is loaded.
 		var updateTimer = new DispatcherTimer {
 			Interval = TimeSpan.FromMilliseconds(500)
 		};
 		updateTimer.Tick += (s, e) => UpdateXmlModeAvailability();
-		updateTimer.Start();
+		Loaded += (s, e) => updateTimer.Start();
+		Unloaded += (s, e) => updateTimer.Stop();
 	}
 	
 	private void InitializeXmlEditor() {
@@ -664,9 +665,7 @@ public partial class ObjectManagementMenuButton : UserControl, INotifyPropertyCh
 				SetFileDelegate?.Invoke(absFilepath);
 				if (obj != null) {
 					if (ValidateAndSetObject(obj)) {
-						// ValidateAndSetObject already raised ObjectLoaded, so subscribers get
-						// this event twice on each apply.
-						ObjectLoaded?.Invoke(obj);
+						// ValidateAndSetObject has raised ObjectLoaded.
 						_logger.LogInformation("XML 已成功套用");
 
 						// After a successful apply the panel returns to GUI mode, so the restored

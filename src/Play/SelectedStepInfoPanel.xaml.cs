@@ -195,7 +195,8 @@ public partial class SelectedStepInfoPanel : UserControl
                     PropertyValue = valueString != (string)FindResource("SelectedStepInfo_NA")
                         ? !string.IsNullOrEmpty(presentAttr.TailUnitString)
                             ? ConvertHtmlToTextBlock((valueString + " " + presentAttr.TailUnitString).Trim()) 
-                            : new TextBlock { Text = valueString.Contains('.') ? valueString.TrimEnd('0').TrimEnd('.') : valueString }
+                            // Trailing zeros are trimmed only from a plain decimal number.
+                            : new TextBlock { Text = valueString.Contains('.') && double.TryParse(valueString, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out _) ? valueString.TrimEnd('0').TrimEnd('.') : valueString }
                         : new TextBlock { 
                             Text = (string)FindResource("SelectedStepInfo_NA"),
                             FontStyle = _currentStep == null ? FontStyles.Italic : FontStyles.Normal,

@@ -65,8 +65,8 @@ public class LanguageManager
     private readonly UserService _userService;
 
     /// <summary>
-    /// A non-empty saved code wins over the system UI culture, whose full name (for example
-    /// "en-US") is used as is.
+    /// A non-empty saved code wins over the system UI culture, which is taken as the nearest of
+    /// its parent cultures that has a strings dictionary (for example "en" for "en-US"), else English.
     /// </summary>
     public LanguageManager(UserService appService)
     {
@@ -83,7 +83,9 @@ public class LanguageManager
         {
             // Try to use system language
             var systemCulture = CultureInfo.CurrentUICulture;
-            var systemLanguage = systemCulture.Name;
+            while (systemCulture.Name is not ("" or English or SimplifiedChinese or TraditionalChinese))
+                systemCulture = systemCulture.Parent;
+            var systemLanguage = systemCulture.Name == "" ? English : systemCulture.Name;
             InitializeLanguage(systemLanguage);
         }
     }
