@@ -35,9 +35,9 @@ namespace HiNC_2025_win_desktop.Disp {
             if (o == null) return;
 
             string text = IsoCoordinateId ?? "";
-            // Unlike ExpandToBox3d, a null world origin is not rejected here and is still passed
-            // to Trans.
+            // As in ExpandToBox3d, nothing is drawn without a world origin.
             Vec3d? worldorigin = MillingEquipmentFunc?.Invoke()?.GetIsoCoordinatePosition(o);
+            if (worldorigin == null) return;
 
             bind.ModelMatStack.Push();
             bind.ModelMatStack.Trans(worldorigin);

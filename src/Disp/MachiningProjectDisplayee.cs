@@ -107,9 +107,8 @@ namespace HiNC_2025_win_desktop.Disp {
             }
 
             if (RenderingFlagBitArray[(int)RenderingFlag.HeidenhainCoordinate]) {
-                // ncEnv is dereferenced without a null check, so this flag assumes the project has
-                // an environment.
-                if (ncEnv.CncBrand == CncBrand.HH)
+                // A project without an environment shows no Heidenhain marker.
+                if (ncEnv?.CncBrand == CncBrand.HH)
                     result.Add(HeidenhainCoordinateEntryDisplayee);
             }
 
@@ -190,7 +189,7 @@ namespace HiNC_2025_win_desktop.Disp {
             }
 
             // Matches the covering-pixel push above; no bar code may leave the stack unbalanced.
-            bind.ModelMatStack.Pop();
+            bind.PopCoveringPixelMode();
 
             bind.PushColorByRgb(1, 1, 1);
 

@@ -13,10 +13,11 @@ namespace HiNC_2025_win_desktop.Geom {
 		private DispEngine? _dispEngine;
 		private RenderingCanvas? _renderingCanvas;
 		/// <summary>
-		/// Set on the UI thread but read inside Task.Run in UpdatePreview, so a preview can render
-		/// a geometry that has just been replaced.
+		/// Set on the UI thread; a preview of a geometry that has since been replaced is dropped.
 		/// </summary>
 		private IStlSource? _currentGeometry;
+		/// <summary>Counts previews, so only the latest one sets the display.</summary>
+		private int _previewVersion;
 
 		public GeometryManagementWindow() {
 			InitializeComponent();
@@ -80,17 +81,17 @@ namespace HiNC_2025_win_desktop.Geom {
 		/// </summary>
 		private async Task UpdatePreview(IStlSource? geometry) {
 			// A null geometry clears the display instead of leaving the previous shape visible.
+			int version = ++_previewVersion;
 			if (_dispEngine != null && geometry != null) {
-				await Task.Run(() => {
-					// GetStl may be slow, so it runs off the UI thread; a null result also clears
-					// the display.
-					var stl = geometry.GetStl();
-					if (stl != null) {
-						_dispEngine.Displayee = new NativeTopoStld(stl);
-					} else {
-						_dispEngine.Displayee = null;
-					}
-				});
+				// GetStl may be slow, so it runs off the UI thread; the display is set back on the
+				// UI thread, unless a newer preview has started. A null result also clears it.
+				var stl = await Task.Run(() => geometry.GetStl());
+				if (version != _previewVersion) return;
+				if (stl != null) {
+					_dispEngine.Displayee = new NativeTopoStld(stl);
+				} else {
+					_dispEngine.Displayee = null;
+				}
 			} else if (_dispEngine != null) {
 				_dispEngine.Displayee = null;
 			}

@@ -1,5 +1,6 @@
 using Hi.Cbtr;
 using Hi.Common;
+using Hi.Common.PathUtils;
 using HiNC_2025_win_desktop;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -96,7 +97,7 @@ namespace HiNC_2025_win_desktop.Geom
                     // be moved. Anything else is stored as an absolute path with no base
                     // directory.
                     if (!string.IsNullOrEmpty(BaseDirectory) &&
-                        filePath.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase))
+                        PathUtil.IsDescendant(filePath, BaseDirectory))
                     {
                         cubeTreeFile.BaseDirectory = BaseDirectory;
                         cubeTreeFile.SourceFile = Path.GetRelativePath(BaseDirectory, filePath);
@@ -106,6 +107,7 @@ namespace HiNC_2025_win_desktop.Geom
                         cubeTreeFile.BaseDirectory = null;
                         cubeTreeFile.SourceFile = filePath;
                     }
+                    cubeTreeFile.LoadByFile();
 
                     if (UpdateByContentFunc != null)
                     {
@@ -129,8 +131,7 @@ namespace HiNC_2025_win_desktop.Geom
                 var cubeTreeFile = GetterFunc?.Invoke();
                 if (cubeTreeFile != null && !string.IsNullOrEmpty(cubeTreeFile.SourceFile))
                 {
-                    // Browse only sets the path and leaves loading to UpdateByContentFunc, while
-                    // Reload rereads the file from SourceFile first.
+                    // Like Browse, Reload reads the file from SourceFile first.
                     cubeTreeFile.LoadByFile();
 
                     if (UpdateByContentFunc != null)

@@ -101,12 +101,11 @@ namespace HiNC_2025_win_desktop.Geom {
 					if (newCubeTreeFile != null) {
 						// 检查是否在基本目录内
 						if (!string.IsNullOrEmpty(this.BaseDirectory)
-							&& filePath.StartsWith(this.BaseDirectory, StringComparison.OrdinalIgnoreCase)) {
+							&& PathUtil.IsDescendant(filePath, this.BaseDirectory)) {
 							// 是子孙节点
 							newCubeTreeFile.BaseDirectory = this.BaseDirectory;
 							// Inside BaseDirectory the path is stored relative, so the project
-							// folder can move; this prefix test also matches sibling folders that
-							// share the prefix.
+							// folder can move.
 							newCubeTreeFile.SourceFile = Path.GetRelativePath(this.BaseDirectory, filePath);
 						}
 						else {
@@ -114,6 +113,7 @@ namespace HiNC_2025_win_desktop.Geom {
 							newCubeTreeFile.BaseDirectory = null;
 							newCubeTreeFile.SourceFile = filePath;
 						}
+						newCubeTreeFile.LoadByFile();
 
 						// 根据内容更新
 						if (this.UpdateByContentFunc != null) {

@@ -204,7 +204,7 @@ namespace HiNC_2025_win_desktop.Geom
             }
         }
 
-        private void GeometryTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void GeometryTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Programmatic selections made inside UpdateUI are skipped here, so only a user's
             // choice replaces the geometry.
@@ -220,7 +220,7 @@ namespace HiNC_2025_win_desktop.Geom
                     // file are lost on every type switch.
                     CreateGeometry(newType);
                     UpdateGeometryControl();
-                    UpdateByContentFunc?.Invoke();
+                    if (UpdateByContentFunc != null) await UpdateByContentFunc();
                 }
             }
             catch (Exception ex)

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace HiNC_2025_win_desktop.Geom
@@ -157,7 +158,10 @@ namespace HiNC_2025_win_desktop.Geom
                 double.TryParse(YTextBox.Text, out var y) &&
                 double.TryParse(ZTextBox.Text, out var z))
             {
-                VectorTextBox.Text = $"{x},{y},{z}";
+                // The flag keeps the text handler from writing the rounded values back.
+                _isUpdating = true;
+                VectorTextBox.Text = FormattableString.Invariant($"{x},{y},{z}");
+                _isUpdating = false;
             }
         }
 
@@ -199,7 +203,7 @@ namespace HiNC_2025_win_desktop.Geom
                     
                     if (IsTextMode)
                     {
-                        VectorTextBox.Text = $"{vec3d.X:F3},{vec3d.Y:F3},{vec3d.Z:F3}";
+                        VectorTextBox.Text = FormattableString.Invariant($"{vec3d.X:F3},{vec3d.Y:F3},{vec3d.Z:F3}");
                     }
 
                     // 调用更新回调
@@ -227,8 +231,8 @@ namespace HiNC_2025_win_desktop.Geom
 
         public void UpdateUI()
         {
-            // Fields are shown with three decimals, while the text box gets full-precision values
-            // in the current culture format.
+            // Fields are shown with three decimals in the current culture, while the text box gets
+            // full-precision values with decimal points, apart from its comma separators.
             if (_isUpdating || _getterFunc == null) return;
 
             try
@@ -246,7 +250,7 @@ namespace HiNC_2025_win_desktop.Geom
                     if (IsTextMode)
                     {
                         // 文本模式：设置向量文本
-                        VectorTextBox.Text = $"{vec3d.X},{vec3d.Y},{vec3d.Z}";
+                        VectorTextBox.Text = FormattableString.Invariant($"{vec3d.X},{vec3d.Y},{vec3d.Z}");
                     }
                 }
                 else
@@ -347,9 +351,9 @@ namespace HiNC_2025_win_desktop.Geom
             Match match = VectorRegex.Match(text);
             if (match.Success && match.Groups.Count >= 4)
             {
-                if (double.TryParse(match.Groups[1].Value, out x) &&
-                    double.TryParse(match.Groups[2].Value, out y) &&
-                    double.TryParse(match.Groups[3].Value, out z))
+                if (double.TryParse(match.Groups[1].Value, CultureInfo.InvariantCulture, out x) &&
+                    double.TryParse(match.Groups[2].Value, CultureInfo.InvariantCulture, out y) &&
+                    double.TryParse(match.Groups[3].Value, CultureInfo.InvariantCulture, out z))
                 {
                     return true;
                 }
@@ -371,10 +375,11 @@ namespace HiNC_2025_win_desktop.Geom
             Match match = MatrixRegex.Match(text);
             if (match.Success && match.Groups.Count >= 8)
             {
-                // 平移分量通常在第四列前三项（索引3,7,11）
-                if (double.TryParse(match.Groups[4].Value, out tx) &&
-                    double.TryParse(match.Groups[8].Value, out ty) &&
-                    double.TryParse(match.Groups[12].Value, out tz))
+                // 平移分量通常在第四列前三项（索引3,7,11）: group 4 of the repeated group holds
+                // the fourth number of each of the first three rows.
+                if (double.TryParse(match.Groups[4].Captures[0].Value, CultureInfo.InvariantCulture, out tx) &&
+                    double.TryParse(match.Groups[4].Captures[1].Value, CultureInfo.InvariantCulture, out ty) &&
+                    double.TryParse(match.Groups[4].Captures[2].Value, CultureInfo.InvariantCulture, out tz))
                 {
                     return true;
                 }
@@ -386,9 +391,9 @@ namespace HiNC_2025_win_desktop.Geom
             // matching the same column as above.
             if (numbers.Count >= 16) // 4x4矩阵有16个数值
             {
-                if (double.TryParse(numbers[3].Value, out tx) &&
-                    double.TryParse(numbers[7].Value, out ty) &&
-                    double.TryParse(numbers[11].Value, out tz))
+                if (double.TryParse(numbers[3].Value, CultureInfo.InvariantCulture, out tx) &&
+                    double.TryParse(numbers[7].Value, CultureInfo.InvariantCulture, out ty) &&
+                    double.TryParse(numbers[11].Value, CultureInfo.InvariantCulture, out tz))
                 {
                     return true;
                 }
@@ -411,7 +416,7 @@ namespace HiNC_2025_win_desktop.Geom
             List<double> values = new List<double>();
             foreach (string part in parts)
             {
-                if (!string.IsNullOrWhiteSpace(part) && double.TryParse(part, out double val))
+                if (!string.IsNullOrWhiteSpace(part) && double.TryParse(part, CultureInfo.InvariantCulture, out double val))
                 {
                     values.Add(val);
                     if (values.Count >= 3) break; // 只需要前3个数
@@ -475,7 +480,7 @@ namespace HiNC_2025_win_desktop.Geom
                     {
                         // Text written in text mode raises VectorTextBox_TextChanged, but the flag
                         // suppresses it.
-                        VectorTextBox.Text = $"{x},{y},{z}";
+                        VectorTextBox.Text = FormattableString.Invariant($"{x},{y},{z}");
                     }
                     var vec3d = _getterFunc.Invoke();
                     if (vec3d is not null)

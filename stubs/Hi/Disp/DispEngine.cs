@@ -43,6 +43,7 @@ namespace Hi.Disp
     {
         public MatStack ModelMatStack { get; } = new MatStack();
         public void PushCoveringPixelMode() { }
+        public void PopCoveringPixelMode() { }
         public void PushColorByRgb(double r, double g, double b) { }
         public void PopColor() { }
     }
