@@ -30,5 +30,7 @@ public partial class FixtureWindow : Window
         // 初始化FixturePage
         _fixturePage = new FixturePage(MachiningProjectService, UserService);
         MainGrid.Children.Add(_fixturePage);
+        // The page's runner is released with the window.
+        Closed += (s, e) => _fixturePage.Dispose();
     }
 }

@@ -28,8 +28,7 @@ public partial class CutterManagementPanel : UserControl, INotifyPropertyChanged
     private FreeformRemoverPanel _freeformRemoverPanel;
     private string _baseDirectory;
     /// <summary>
-    /// Pushed to the object management button and the milling panel; the freeform panel keeps the
-    /// value it got at construction.
+    /// Pushed to the object management button, the milling panel and the freeform panel.
     /// </summary>
     public string BaseDirectory
     {
@@ -41,6 +40,7 @@ public partial class CutterManagementPanel : UserControl, INotifyPropertyChanged
             if (_millingCutterPanel != null)
             {
                 _millingCutterPanel.BaseDirectory = value;
+                _freeformRemoverPanel.BaseDirectory = value;
             }
         }
     }

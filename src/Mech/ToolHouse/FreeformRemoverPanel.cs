@@ -36,10 +36,20 @@ public partial class FreeformRemoverPanel : UserControl, INotifyPropertyChanged
     /// </summary>
     public event Action? OnRemoverChanged;
 
+    private string? _baseDirectory;
     /// <summary>
-    /// 基础目录
+    /// 基础目录; a value set after construction is passed on to the geometry panels.
     /// </summary>
-    public string? BaseDirectory { get; set; }
+    public string? BaseDirectory
+    {
+        get => _baseDirectory;
+        set
+        {
+            _baseDirectory = value;
+            StrutGeomControl.BaseDirectory = value;
+            ShaperGeomControl.BaseDirectory = value;
+        }
+    }
     /// <summary>
     /// 用户服务
     /// </summary>
@@ -66,7 +76,7 @@ public partial class FreeformRemoverPanel : UserControl, INotifyPropertyChanged
         UserService = App.ServiceProvider.GetRequiredService<UserService>();
         InitializeComponent();
         // Runs before BaseDirectory can be assigned by the caller, so the geometry panels receive
-        // null here and later changes to BaseDirectory are not forwarded to them.
+        // null here; the BaseDirectory setter forwards later values.
         InitializeComponents();
     }
 

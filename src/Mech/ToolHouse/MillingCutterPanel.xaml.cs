@@ -29,10 +29,19 @@ public partial class MillingCutterPanel : UserControl, INotifyPropertyChanged
     /// </summary>
     public event Action? OnCutterChanged;
     
+    private string? _baseDirectory;
     /// <summary>
-    /// 基本路径，用于打开文件选择界面时候的指向路径
+    /// 基本路径，用于打开文件选择界面时候的指向路径; passed on to the material panel.
     /// </summary>
-    public string? BaseDirectory { get; set; }
+    public string? BaseDirectory
+    {
+        get => _baseDirectory;
+        set
+        {
+            _baseDirectory = value;
+            if (_materialTabPanel != null) _materialTabPanel.BaseDirectory = value;
+        }
+    }
     
 
 
@@ -132,8 +141,7 @@ public partial class MillingCutterPanel : UserControl, INotifyPropertyChanged
 
         // 创建材料选项面板实例
         _materialTabPanel = new MaterialTabPanel();
-        // BaseDirectory is copied once, during construction, before any caller can set it, so
-        // later changes to BaseDirectory do not reach the material panel.
+        // BaseDirectory is still unset here; the BaseDirectory setter forwards later values.
         _materialTabPanel.BaseDirectory = BaseDirectory;
         _materialTabPanel.OnMaterialChanged += () =>
         {
@@ -311,6 +319,9 @@ public partial class MillingCutterPanel : UserControl, INotifyPropertyChanged
                 UpperBeamGeomPanel.UpdateUI().Wait();
                 _materialTabPanel.MillingCutter = null;
                 _propertyTabPanel.MillingCutter = null;
+                _fluteInnerBeamPanel.MillingCutter = null;
+                _optimizationPanel.MillingCutter = null;
+                UpdateInsertCutterTabVisibility();
                 NameTextBox.Text = "";
                 AbstractNoteTextBox.Text = "";
                 NoteTextBox.Text = "";

@@ -142,8 +142,9 @@ public partial class OptimizationPanel : UserControl
       if (_optLimit.EnableOpt && _optLimit.YieldingUtilizationFactor == 0)
       {
         _optLimit.YieldingUtilizationFactor = 0.5;
-        UpdateUI();
       }
+      // Enabling loads the limits and feeds, which UpdateUI skips while optimization is off.
+      if (_optLimit.EnableOpt) UpdateUI();
 
       OnOptimizationChanged?.Invoke();
     }

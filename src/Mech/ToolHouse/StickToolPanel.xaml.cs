@@ -207,6 +207,8 @@ public partial class StickToolPanel : UserControl, INotifyPropertyChanged
                 AbstractNoteTextBox.Text = "";
                 ExposedCutterHeightTextBox.Text = "";
                 PreservedDistanceTextBox.Text = "";
+                UpdateCutterPanel();
+                UpdateHolderPanel();
             }
         }
         catch (Exception ex)

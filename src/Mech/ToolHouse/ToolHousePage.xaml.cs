@@ -207,12 +207,13 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
                 ToolHouse = _toolHouseBeforeSet;
                 int nextToolId = GetNextAvailableToolId();
                 // Only keys 1 to 1000 of the pasted house are read. They are added in ascending
-                // order under consecutive new ids that start after the highest listed id. For
-                // example, if the list ends at 7 and the pasted keys are 2 and 5, they become 8
-                // and 9. The keys are listed before adding, so a house pasted into itself adds
-                // each tool once.
+                // order under consecutive new ids that start after the highest listed id, skipping
+                // ids the house already holds. For example, if the list ends at 7 and the pasted
+                // keys are 2 and 5, they become 8 and 9. The keys are listed before adding, so a
+                // house pasted into itself adds each tool once.
                 foreach (int id in Enumerable.Range(1, 1000).Where(k => pastedToolHouse.ContainsKey(k)).ToList())
                 {
+                    while (_toolHouse.ContainsKey(nextToolId)) nextToolId++;
                     _toolHouse[nextToolId] = pastedToolHouse[id].Duplicate() as MillingTool;
                     nextToolId++;
                 }
@@ -353,13 +354,16 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
         // 获取下一个可用的刀号
         private int GetNextToolId()
         {
-            if (ToolHouse == null || ToolListItems.Count == 0)
+            if (ToolHouse == null)
             {
                 return 1;
             }
             // The next id is one past the highest listed id, and gaps are not reused. For example,
-            // keys 1, 2 and 5 give 6. An empty list gives 1.
-            return ToolListItems.Max(x => x.Key) + 1;
+            // keys 1, 2 and 5 give 6. An empty list gives 1. An id held by an unlisted entry is
+            // skipped.
+            int id = ToolListItems.Count == 0 ? 1 : ToolListItems.Max(x => x.Key) + 1;
+            while (ToolHouse.ContainsKey(id)) id++;
+            return id;
         }
 
         // 创建刀具
@@ -444,7 +448,8 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
                         if (toolViewModel != null)
                         {
                             // 尝试将编辑后的值转换为整数
-                            if (int.TryParse(editTextBox.Text, out int newToolId))
+                            // Only ids 1 to 1000 are listed, so any other id is refused.
+                            if (int.TryParse(editTextBox.Text, out int newToolId) && newToolId is >= 1 and <= 1000)
                             {
                                 // 检查刀号是否已存在
                                 int oldToolId = toolViewModel.Key;
@@ -896,12 +901,14 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
         private int GetNextAvailableToolId()
         {
             // Uses the same rule as GetNextToolId: one past the highest listed id, or 1 when the
-            // list is empty.
-            if (_toolHouse == null || ToolListItems.Count == 0)
+            // list is empty, skipping ids held by unlisted entries.
+            if (_toolHouse == null)
             {
                 return 1;
             }
-            return ToolListItems.Max(x => x.Key) + 1;
+            int id = ToolListItems.Count == 0 ? 1 : ToolListItems.Max(x => x.Key) + 1;
+            while (_toolHouse.ContainsKey(id)) id++;
+            return id;
         }
 
     }

@@ -99,15 +99,17 @@ public partial class TransformerSelectPanel : UserControl
     
     private List<TransformerItem> _transformerItems = new List<TransformerItem>();
     
+    private bool _showNoTransform = true;
     /// <summary>
-    /// 是否显示 NoTransform 类型，默认为 true
+    /// 是否显示 NoTransform 类型，默认为 true; setting it rebuilds the list.
     /// </summary>
-    public bool ShowNoTransform { get; set; } = true;
+    public bool ShowNoTransform { get => _showNoTransform; set { _showNoTransform = value; InitializeTransformerList(); } }
     
+    private bool _showNotSet = true;
     /// <summary>
-    /// 是否显示 NotSet 类型，默认为 true
+    /// 是否显示 NotSet 类型，默认为 true; setting it rebuilds the list.
     /// </summary>
-    public bool ShowNotSet { get; set; } = true;
+    public bool ShowNotSet { get => _showNotSet; set { _showNotSet = value; InitializeTransformerList(); } }
     
     public TransformerSelectPanel()
     {

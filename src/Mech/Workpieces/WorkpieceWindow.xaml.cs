@@ -34,6 +34,8 @@ namespace HiNC_2025_win_desktop.Mech.Workpieces
       _workpiecePage = new WorkpiecePage(MachiningProjectService, UserService);
       // MainGrid exists only after InitializeComponent, so this must stay below it.
       this.MainGrid.Children.Add(_workpiecePage);
+      // The page's runner is released with the window.
+      Closed += (s, e) => _workpiecePage.Dispose();
     }
   }
 }
