@@ -1,3 +1,4 @@
+using Hi.Common.PathUtils;
 using Hi.HiNcKits;
 using Hi.MachiningProcs;
 using Hi.ShellCommands;
@@ -272,7 +273,8 @@ namespace HiNC_2025_win_desktop.Mission
                     if (selectedEntry != null)
                     {
                         int selectedIndex = _commandEntries.IndexOf(selectedEntry);
-                        if (selectedIndex > 0)
+                        // A pinned first or last command neither moves nor is passed, as in drag and drop.
+                        if (selectedIndex > 0 && !ShouldPreventMove(selectedEntry) && !ShouldPreventMove(_commandEntries[selectedIndex - 1]))
                         {
                             // This is the same index pair as Move, repeated on CommandEntryList as
                             // a remove followed by an insert, so both lists stay in the same
@@ -307,7 +309,7 @@ namespace HiNC_2025_win_desktop.Mission
                     if (selectedEntry != null)
                     {
                         int selectedIndex = _commandEntries.IndexOf(selectedEntry);
-                        if (selectedIndex < _commandEntries.Count - 1)
+                        if (selectedIndex < _commandEntries.Count - 1 && !ShouldPreventMove(selectedEntry) && !ShouldPreventMove(_commandEntries[selectedIndex + 1]))
                         {
                             _commandEntries.Move(selectedIndex, selectedIndex + 1);
                             
@@ -494,9 +496,9 @@ namespace HiNC_2025_win_desktop.Mission
                         foreach (var filePath in files)
                         {
                             var fileCommand = new NcFileCommand();
-                            // A path under the project's BaseDirectory is stored relative to it,
-                            // with case ignored in the match. Any other path is stored as given.
-                            if (!string.IsNullOrEmpty(BaseDirectory) && filePath.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase))
+                            // A path under the project's BaseDirectory is stored relative to it.
+                            // Any other path is stored as given.
+                            if (!string.IsNullOrEmpty(BaseDirectory) && PathUtil.IsDescendant(filePath, BaseDirectory))
                             {
                                 fileCommand.NcFile = Path.GetRelativePath(BaseDirectory, filePath);
                             }

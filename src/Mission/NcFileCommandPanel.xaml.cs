@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using Hi.Common.PathUtils;
 using Hi.ShellCommands;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Extensions.DependencyInjection;
@@ -165,11 +166,11 @@ public partial class NcFileCommandPanel : UserControl
             if (DataContext is NcFileCommand ncCommand)
             {
                 string initialDir = GetProjectDirectory();
-                // The stored path may be relative, in which case File.Exists resolves it against
-                // the process current directory, not BaseDirectory.
-                if (!string.IsNullOrEmpty(ncCommand.NcFile) && File.Exists(ncCommand.NcFile))
+                // The stored path may be relative to the project directory, so it is resolved first.
+                string currentPath = GetAbsolutePath(ncCommand.NcFile);
+                if (!string.IsNullOrEmpty(ncCommand.NcFile) && File.Exists(currentPath))
                 {
-                    initialDir = Path.GetDirectoryName(ncCommand.NcFile);
+                    initialDir = Path.GetDirectoryName(currentPath);
                 }
                 if (!string.IsNullOrEmpty(initialDir) && Directory.Exists(initialDir))
                 {
@@ -182,11 +183,9 @@ public partial class NcFileCommandPanel : UserControl
                 string selectedPath = dialog.FileName;
                 string projectDir = GetProjectDirectory();
                 
-                // The prefix test is textual and case-insensitive, so a sibling folder whose name
-                // starts with the project folder's name also passes and yields a relative path
-                // beginning with "..".
+                // Only a file inside the project folder is stored relative to it.
                 if (!string.IsNullOrEmpty(projectDir) && 
-                    selectedPath.StartsWith(projectDir, StringComparison.OrdinalIgnoreCase))
+                    PathUtil.IsDescendant(selectedPath, projectDir))
                 {
                     // The trailing separator matters: without it MakeRelativeUri treats the last
                     // folder as a file name and the result gains a "../<folder>/" prefix.
@@ -299,6 +298,10 @@ public partial class NcFileCommandPanel : UserControl
             // programmatically, so loading never marks the file dirty or starts the auto-save
             // timer; the finally block always clears it.
             _isUpdatingContent = true;
+            // Pending edits belong to the file shown so far, so they are saved to it first; what
+            // cannot be saved is never written into the file loaded now.
+            if (_hasUnsavedChanges) SaveFile();
+            _hasUnsavedChanges = false;
             // The path is recorded before the existence check, so after a failed load a later save
             // targets this path, but SaveFile skips it while the file does not exist.
             _currentFilePath = filePath;
@@ -363,6 +366,9 @@ public partial class NcFileCommandPanel : UserControl
             string messageTemplate = Application.Current.FindResource(nameof(Translations.NcFile_ErrorLoadingFile)) as string;
             ShowMessage(string.Format(messageTemplate, ex.Message), true);
             _logger.LogError(ex, "{Message}", ex.Message);
+            // The earlier file's text is not left in the editor under this file's path.
+            SetEditorContent(string.Empty);
+            EditorGroupBox.IsEnabled = false;
         }
         finally
         {

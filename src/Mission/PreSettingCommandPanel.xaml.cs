@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using Hi.Common.PathUtils;
 using Hi.HiNcKits;
 using Hi.MachiningProcs;
 using Hi.Numerical.MachiningMotionResolutionUtils;
@@ -100,8 +101,8 @@ namespace HiNC_2025_win_desktop.Mission
                         string selectedPath = dialog.FileName;
                         // Files inside the project folder are stored relative to it, e.g. base
                         // C:\P and pick C:\P\geo\a.stl gives geo\a.stl; anything else keeps the
-                        // full path. The prefix test ignores case, matching Windows paths.
-                        if (!string.IsNullOrEmpty(BaseDirectory) && selectedPath.StartsWith(BaseDirectory, StringComparison.OrdinalIgnoreCase))
+                        // full path.
+                        if (!string.IsNullOrEmpty(BaseDirectory) && PathUtil.IsDescendant(selectedPath, BaseDirectory))
                         {
                             string relativePath = Path.GetRelativePath(BaseDirectory, selectedPath);
                             command.RuntimeGeomFile = relativePath;

@@ -11,6 +11,8 @@ namespace HiNC_2025_win_desktop.Numerical.Controller;
 
 public partial class MachinePanel : UserControl {
 	private LooseRunner _looseRunner = null!;
+	/// <summary>Set while the boxes are filled from the project, so their handlers write nothing back.</summary>
+	private bool _isUpdating;
 	private readonly ILogger<MachinePanel> _logger = App.ServiceProvider
 		.GetRequiredService<ILogger<MachinePanel>>();
 
@@ -55,17 +57,16 @@ public partial class MachinePanel : UserControl {
 	}
 
 	/// <summary>
-	/// Setting each Text here fires that box's TextChanged handler, so every shown value is parsed
-	/// and written back to the env in its formatted form. With F4, a stored 12.345678 comes back as
-	/// 12.3457.
+	/// Setting each Text here fires that box's TextChanged handler, which returns while _isUpdating
+	/// is set, so the env keeps its full-precision values rather than the formatted ones.
 	/// </summary>
 	private void UpdateUiFromProject() {
 		try {
 			var env = NcEnv;
 			if (env == null) return;
+			_isUpdating = true;
 
-			// G6 keeps six significant digits. A rapid feedrate of 1234567 shows as 1.23457E+06,
-			// which parses back as 1234570.
+			// G6 keeps six significant digits. A rapid feedrate of 1234567 shows as 1.23457E+06.
 			RapidFeedrateTextBox.Text = env.RapidFeedrate_mmdmin.ToString("G6");
 			ToolingTimeTextBox.Text = env.ToolingTime.TotalSeconds.ToString("G6");
 
@@ -111,6 +112,8 @@ public partial class MachinePanel : UserControl {
 			}
 		} catch (Exception ex) {
 			_logger.LogError(ex, "{Message}", ex.Message);
+		} finally {
+			_isUpdating = false;
 		}
 	}
 
@@ -181,7 +184,7 @@ public partial class MachinePanel : UserControl {
 	private void RapidFeedrateTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			// TryParse uses the current culture. Empty or partly typed text such as "-" or "1e"
 			// fails to parse, and the env keeps its previous value until the text parses.
 			if (double.TryParse(RapidFeedrateTextBox.Text, out double value)) {
@@ -199,7 +202,7 @@ public partial class MachinePanel : UserControl {
 	private void ToolingTimeTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			// The text is read as seconds, so 2.5 becomes a TimeSpan of 2500 ms.
 			if (double.TryParse(ToolingTimeTextBox.Text, out double seconds)) {
 				_looseRunner.TryRun((ct) => {
@@ -214,7 +217,7 @@ public partial class MachinePanel : UserControl {
 	private void StrokeMinXTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(StrokeMinXTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					env.StrokeLimitXyz_mm.Min.X = value;
@@ -228,7 +231,7 @@ public partial class MachinePanel : UserControl {
 	private void StrokeMinYTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(StrokeMinYTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					env.StrokeLimitXyz_mm.Min.Y = value;
@@ -242,7 +245,7 @@ public partial class MachinePanel : UserControl {
 	private void StrokeMinZTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(StrokeMinZTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					env.StrokeLimitXyz_mm.Min.Z = value;
@@ -256,7 +259,7 @@ public partial class MachinePanel : UserControl {
 	private void StrokeMaxXTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(StrokeMaxXTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					env.StrokeLimitXyz_mm.Max.X = value;
@@ -270,7 +273,7 @@ public partial class MachinePanel : UserControl {
 	private void StrokeMaxYTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(StrokeMaxYTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					env.StrokeLimitXyz_mm.Max.Y = value;
@@ -284,7 +287,7 @@ public partial class MachinePanel : UserControl {
 	private void StrokeMaxZTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(StrokeMaxZTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					env.StrokeLimitXyz_mm.Max.Z = value;
@@ -335,7 +338,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMinATextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMinATextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMinDegrees(0, value);
@@ -349,7 +352,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMinBTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMinBTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMinDegrees(1, value);
@@ -363,7 +366,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMinCTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMinCTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMinDegrees(2, value);
@@ -377,7 +380,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMaxATextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMaxATextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMaxDegrees(0, value);
@@ -391,7 +394,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMaxBTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMaxBTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMaxDegrees(1, value);
@@ -405,7 +408,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMaxCTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMaxCTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMaxDegrees(2, value);
@@ -419,7 +422,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMaxSpeedATextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMaxSpeedATextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMaxRpm(0, value);
@@ -433,7 +436,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMaxSpeedBTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMaxSpeedBTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMaxRpm(1, value);
@@ -447,7 +450,7 @@ public partial class MachinePanel : UserControl {
 	private void RotaryMaxSpeedCTextBox_TextChanged(object sender, TextChangedEventArgs e) {
 		try {
 			var env = NcEnv;
-			if (env == null) return;
+			if (env == null || _isUpdating) return;
 			if (double.TryParse(RotaryMaxSpeedCTextBox.Text, out double value)) {
 				_looseRunner.TryRun((ct) => {
 					SetRotaryMaxRpm(2, value);
