@@ -41,7 +41,7 @@ using System.Windows.Threading;
 namespace HiNC_2025_win_desktop;
 
 /// <summary>
-/// Interaction logic для App.xaml
+/// Interaction logic for App.xaml
 /// </summary>
 public partial class App : Application
 {

@@ -422,9 +422,7 @@ public partial class ObjectManagementMenuButton : UserControl, INotifyPropertyCh
 			}
 			
 			if (obj != null && ValidateAndSetObject(obj)) {
-				var message = isResource 
-					? string.Format((string)Application.Current.FindResource("ObjectManagement_LoadSuccess"), filename)
-					: string.Format((string)Application.Current.FindResource("ObjectManagement_LoadSuccess"), filename);
+				var message = string.Format((string)Application.Current.FindResource("ObjectManagement_LoadSuccess"), filename);
 				
 				_logger.LogInformation("{Message}", message);
 			}

@@ -45,8 +45,8 @@ namespace HiNC_2025_win_desktop.Environments {
         /// Runs the logger constructor first so the runner exists, then replaces the default config
         /// with the given one.
         /// </summary>
-        public UserService(UserConfig appConfig, ILogger logger) : this(logger) {
-            UserConfig = appConfig;
+        public UserService(UserConfig userConfig, ILogger logger) : this(logger) {
+            UserConfig = userConfig;
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace HiNC_2025_win_desktop.Environments {
             }
         }
         #endregion
-        #region Did
+        #region IDisposable
 
         private bool disposedValue;
 

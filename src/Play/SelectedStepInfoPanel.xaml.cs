@@ -211,7 +211,7 @@ public partial class SelectedStepInfoPanel : UserControl
             }
             catch (Exception ex)
             {
-                // 即使出現異常也Add基本屬性
+                // 即使出現異常也加入基本屬性
                 var errorProperty = new StepProperty
                 {
                     PropertyName = propertyName,

@@ -54,9 +54,7 @@ public class DemoColorGuide : IColorGuide, IMakeXmlSource, IGetColorGuide
     {
         // The element carries only the registered name, which must stay equal to XName for the
         // factory registration to read it back.
-        var x = new XElement(XName);
-
-        return x;
+        return new XElement(XName);
     }
 
     /// <summary>
