@@ -1,4 +1,5 @@
 using Hi.Disp;
+using Hi.Disp.Flag;
 using Hi.MachiningProcs;
 using HiNC_2025_win_desktop.Disp;
 using System.Windows;
@@ -23,52 +24,51 @@ public partial class RenderingFlagSubmenu : MenuItem
     // 各顯示旗標存放於 MachiningProjectDisplayee 的 RenderingFlagBitArray
     private bool IsShowMech 
     { 
-        // The bit index is the only link between a checkbox and its flag, and the indices are not
-        // in menu order. Machine is 5, workpiece 2, tool 3, fixture 4, program zero 6, ISO 7,
-        // Heidenhain 8, dimension bar 9, color scale bar 10. Changing an index here without
-        // changing the matching getter or setter splits read and write.
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[5] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[5] = value; }
+        // The flag is the only link between a checkbox and its bit, and the flags are not in menu
+        // order: the dimension bar is DisplayCaption and the color scale bar IsoScale. Changing a
+        // flag here without changing the matching getter or setter splits read and write.
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.Equipment] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.Equipment] = value; }
     }
     private bool IsShowWorkpieceGeom 
     { 
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[2] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[2] = value; }
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.Workpiece] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.Workpiece] = value; }
     }
     private bool IsShowTool 
     { 
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[3] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[3] = value; }
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.ExclusiveMachiningTool] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.ExclusiveMachiningTool] = value; }
     }
     private bool IsShowFixture 
     { 
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[4] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[4] = value; }
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.ExclusiveFixture] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.ExclusiveFixture] = value; }
     }
     private bool IsShowDimensionBar 
     { 
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[9] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[9] = value; }
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.DisplayCaption] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.DisplayCaption] = value; }
     }
     private bool IsShowColorScaleBar 
     { 
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[10] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[10] = value; }
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.IsoScale] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.IsoScale] = value; }
     }
     private bool IsShowProgramZero 
     { 
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[6] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[6] = value; }
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.ProgramZeroAnchor] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.ProgramZeroAnchor] = value; }
     }
     private bool IsShowIsoCoordinate 
     { 
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[7] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[7] = value; }
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.IsoCoordinate] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.IsoCoordinate] = value; }
     }
     private bool IsShowHeidenhainCoordinate 
     { 
-        get => MachiningProjectDisplayee?.RenderingFlagBitArray[8] ?? false;
-        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[8] = value; }
+        get => MachiningProjectDisplayee?.RenderingFlagBitArray[(int)RenderingFlag.HeidenhainCoordinate] ?? false;
+        set { if (MachiningProjectDisplayee != null) MachiningProjectDisplayee.RenderingFlagBitArray[(int)RenderingFlag.HeidenhainCoordinate] = value; }
     }
 
     public DispEngine DispEngine
@@ -133,9 +133,8 @@ public partial class RenderingFlagSubmenu : MenuItem
     /// </summary>
     public void UpdateCheckBoxStates()
     {
-        // This local shadows the property, so the displayee is looked up once and the null check
-        // below and the assignments refer to the same engine state.
-        var MachiningProjectDisplayee = this.MachiningProjectDisplayee;
+        // The displayee is looked up once for the null check below.
+        var displayee = MachiningProjectDisplayee;
         // 只有海德漢控制器顯示海德漢坐標選項
         ShowHeidenhainCoordinateMenuItem.Visibility = 
             MachiningProject?.NcEnv?.CncBrand == Hi.Numerical.CncBrand.Heidenhain ? Visibility.Visible : Visibility.Collapsed;
@@ -144,7 +143,7 @@ public partial class RenderingFlagSubmenu : MenuItem
         // writes the same value back. The round trip is harmless because the value does not
         // change. With no displayee, the checkboxes keep their previous states instead of being
         // cleared.
-        if (MachiningProjectDisplayee != null)
+        if (displayee != null)
         {
             // 從 MachiningProjectDisplayee 中取得屬性
             ShowMachineCheckBox.IsChecked = IsShowMech;

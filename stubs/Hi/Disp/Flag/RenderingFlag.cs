@@ -1,5 +1,5 @@
-// Stand-in for the engine's rendering flags (Hi.Disp.Flag). The values are the indices that the
-// program's rendering flag submenu uses.
+// Stand-in for the engine's rendering flags (Hi.Disp.Flag). Each value is the flag's bit index in
+// a displayee's rendering flag bit array.
 namespace Hi.Disp.Flag
 {
     public enum RenderingFlag
