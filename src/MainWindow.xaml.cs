@@ -152,13 +152,13 @@ namespace HiNC_2025_win_desktop {
             switch (LanguageManager.CurrentLanguage) {
                 // These codes are the same ones that OnLanguageChanged passes to ChangeLanguage.
                 // Any other current language falls back to English.
-                case "en":
+                case LanguageManager.English:
                     EnglishRadioButton.IsChecked = true;
                     break;
-                case "zh-Hans":
+                case LanguageManager.SimplifiedChinese:
                     SimplifiedChineseRadioButton.IsChecked = true;
                     break;
-                case "zh-Hant":
+                case LanguageManager.TraditionalChinese:
                     TraditionalChineseRadioButton.IsChecked = true;
                     break;
                 default:
@@ -209,11 +209,11 @@ namespace HiNC_2025_win_desktop {
                 string cultureCode;
 
                 if (radioButton == EnglishRadioButton) {
-                    cultureCode = "en";
+                    cultureCode = LanguageManager.English;
                 } else if (radioButton == SimplifiedChineseRadioButton) {
-                    cultureCode = "zh-Hans";
+                    cultureCode = LanguageManager.SimplifiedChinese;
                 } else if (radioButton == TraditionalChineseRadioButton) {
-                    cultureCode = "zh-Hant";
+                    cultureCode = LanguageManager.TraditionalChinese;
                 } else {
                     return;
                 }
