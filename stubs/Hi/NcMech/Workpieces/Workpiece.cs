@@ -2,7 +2,6 @@
 using System.Xml;
 using System.Xml.Linq;
 using Hi.Common;
-using Hi.Common.Messages;
 using Hi.Common.XmlUtils;
 using Hi.Disp;
 using Hi.Geom;
