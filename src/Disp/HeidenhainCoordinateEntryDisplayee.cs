@@ -37,7 +37,7 @@ namespace HiNC_2025_win_desktop.Disp {
         public void Display(Bind bind) {
             HardNcEnv? heidenhainNcEnv = NcEnv;
             // Draws nothing for any brand other than HH.
-            if (heidenhainNcEnv == null || NcEnv.CncBrand != CncBrand.HH) return;
+            if (heidenhainNcEnv == null || heidenhainNcEnv.CncBrand != CncBrand.HH) return;
 
             Vec3d? mp = MillingEquipmentFunc?.Invoke()?.GetMachinePositionAtTableBuckleZero();
             if (mp == null) return;
@@ -70,7 +70,7 @@ namespace HiNC_2025_win_desktop.Disp {
 
         public void ExpandToBox3d(Box3d dst) {
             HardNcEnv? heidenhainNcEnv = NcEnv;
-            if (heidenhainNcEnv == null || NcEnv.CncBrand != CncBrand.HH) return;
+            if (heidenhainNcEnv == null || heidenhainNcEnv.CncBrand != CncBrand.HH) return;
 
             Vec3d? mp = MillingEquipmentFunc?.Invoke()?.GetMachinePositionAtTableBuckleZero();
             if (mp == null) return;

@@ -32,15 +32,14 @@ namespace HiNC_2025_win_desktop.Disp {
 
             // Both a missing table and a missing key end up as false here.
             if (!(isoNcEnv.IsoCoordinateTable?.TryGetValue(IsoCoordinateId, out Vec3d o) ?? false) || o == null) return;
-            if (o == null) return;
 
             string text = IsoCoordinateId ?? "";
             // As in ExpandToBox3d, nothing is drawn without a world origin.
-            Vec3d? worldorigin = MillingEquipmentFunc?.Invoke()?.GetIsoCoordinatePosition(o);
-            if (worldorigin == null) return;
+            Vec3d? worldOrigin = MillingEquipmentFunc?.Invoke()?.GetIsoCoordinatePosition(o);
+            if (worldOrigin == null) return;
 
             bind.ModelMatStack.Push();
-            bind.ModelMatStack.Trans(worldorigin);
+            bind.ModelMatStack.Trans(worldOrigin);
             CoordinateDrawing.Display(bind, text);
             bind.ModelMatStack.Pop();
         }
@@ -51,10 +50,10 @@ namespace HiNC_2025_win_desktop.Disp {
 
             if (!(isoNcEnv.IsoCoordinateTable?.TryGetValue(IsoCoordinateId, out Vec3d o) ?? false) || o == null) return;
 
-            Vec3d? worldorigin = MillingEquipmentFunc?.Invoke()?.GetIsoCoordinatePosition(o);
-            if (worldorigin == null) return;
+            Vec3d? worldOrigin = MillingEquipmentFunc?.Invoke()?.GetIsoCoordinatePosition(o);
+            if (worldOrigin == null) return;
 
-            dst.Expand(worldorigin);
+            dst.Expand(worldOrigin);
         }
 
         public Anchor? GetAnchor() {

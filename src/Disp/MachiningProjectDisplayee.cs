@@ -65,19 +65,19 @@ namespace HiNC_2025_win_desktop.Disp {
 
             if (RenderingFlagBitArray[(int)RenderingFlag.Equipment]) {
                 if (me != null) {
-                    List<IAnchoredDisplayee> tools = me.GetAnchoredDisplayeeList() ?? [];
+                    List<IAnchoredDisplayee> equipmentDisplayees = me.GetAnchoredDisplayeeList() ?? [];
 
                     // Parts belonging to the workpiece, tool or fixture assemblies are left out of
                     // the equipment list, so they are drawn only through their own flags below and
                     // never twice.
-                    List<Anchor> inclusiveAnchorList = [];
-                    inclusiveAnchorList.AddRange(w?.Asmb.DescendantAnchors() ?? Array.Empty<Anchor>());
-                    inclusiveAnchorList.AddRange(me.MachiningTool?.GetAsmb().DescendantAnchors() ?? Array.Empty<Anchor>());
-                    inclusiveAnchorList.AddRange(me.Fixture?.Asmb.DescendantAnchors() ?? Array.Empty<Anchor>());
+                    List<Anchor> exclusiveAnchorList = [];
+                    exclusiveAnchorList.AddRange(w?.Asmb.DescendantAnchors() ?? Array.Empty<Anchor>());
+                    exclusiveAnchorList.AddRange(me.MachiningTool?.GetAsmb().DescendantAnchors() ?? Array.Empty<Anchor>());
+                    exclusiveAnchorList.AddRange(me.Fixture?.Asmb.DescendantAnchors() ?? Array.Empty<Anchor>());
 
-                    HashSet<Anchor> exclusiveAnchorSet = new HashSet<Anchor>(inclusiveAnchorList);
+                    HashSet<Anchor> exclusiveAnchorSet = new HashSet<Anchor>(exclusiveAnchorList);
 
-                    result.AddRange(tools.Where(ad => !exclusiveAnchorSet.Contains(ad.GetAnchor())));
+                    result.AddRange(equipmentDisplayees.Where(ad => !exclusiveAnchorSet.Contains(ad.GetAnchor())));
                 }
             }
 
@@ -164,11 +164,11 @@ namespace HiNC_2025_win_desktop.Disp {
             if (RenderingFlagBitArray[(int)RenderingFlag.IsoScale]) {
                 IGetRangeColorRule? rangeColorRuleGetter = MachiningProject?.MillingGuide?.DictionaryColorGuide?.SelectedColorGuide as IGetRangeColorRule;
                 if (rangeColorRuleGetter != null) {
-                    RangeColorRule? info = rangeColorRuleGetter.GetRangeColorRule();
-                    if (info != null) {
+                    RangeColorRule? rangeColorRule = rangeColorRuleGetter.GetRangeColorRule();
+                    if (rangeColorRule != null) {
                         bind.ModelMatStack.Push();
                         bind.ModelMatStack.Trans(0, y, 0);
-                        ColorScaleBar.Display(bind, info.Floor, info.Ceiling, info.GetRgb, "L.");
+                        ColorScaleBar.Display(bind, rangeColorRule.Floor, rangeColorRule.Ceiling, rangeColorRule.GetRgb, "L.");
                         bind.ModelMatStack.Pop();
 
                         y += ColorScaleBar.OffsetH;
@@ -210,10 +210,10 @@ namespace HiNC_2025_win_desktop.Disp {
             LocalProjectService? lps = LocalProjectService;
             if (lps == null) return;
 
-            MachiningEquipment? e = lps.MachiningEquipment;
-            if (e == null) return;
+            MachiningEquipment? me = lps.MachiningEquipment;
+            if (me == null) return;
 
-            Asmb? nc = e.GetAsmb();
+            Asmb? nc = me.GetAsmb();
             if (nc == null) return;
 
             // Uses the same root anchor and entry list as Display so that the bounds match what is
