@@ -87,10 +87,10 @@ namespace HiNC_2025_win_desktop.Geom
 
         public void UpdateUI()
         {
-            Dispatcher.Invoke(UpdateUI_);
+            Dispatcher.Invoke(UpdateUICore);
         }
 
-        private void UpdateUI_()
+        private void UpdateUICore()
         {
             // Skips re-entrant refreshes, since the Box3dControl refresh or a child control's
             // UpdateUI can come back into UpdateUI while a pass is still running; with no

@@ -53,9 +53,9 @@ namespace HiNC_2025_win_desktop.Geom
         {
             // The work goes through LooseRunner and may run off the UI thread. That is why the
             // control updates are marshalled back through the Dispatcher.
-            _looseRunner.TryRun((merged) =>
+            _looseRunner.TryRun((ct) =>
             {
-                if (merged.IsCancellationRequested)
+                if (ct.IsCancellationRequested)
                     return;
 
                 var cubeTreeFile = GetterFunc?.Invoke();

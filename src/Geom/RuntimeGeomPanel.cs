@@ -97,23 +97,23 @@ namespace HiNC_2025_win_desktop.Geom {
 					var filePath = dialog.FileName;
 					// The chosen file is applied to the object the getter returns; with no object,
 					// the selection is dropped silently.
-					var newCubeTreeFile = GetterFunc?.Invoke();
-					if (newCubeTreeFile != null) {
+					var cubeTreeFile = GetterFunc?.Invoke();
+					if (cubeTreeFile != null) {
 						// 检查是否在基本目录内
 						if (!string.IsNullOrEmpty(this.BaseDirectory)
 							&& PathUtil.IsDescendant(filePath, this.BaseDirectory)) {
 							// 是子孙节点
-							newCubeTreeFile.BaseDirectory = this.BaseDirectory;
+							cubeTreeFile.BaseDirectory = this.BaseDirectory;
 							// Inside BaseDirectory the path is stored relative, so the project
 							// folder can move.
-							newCubeTreeFile.SourceFile = Path.GetRelativePath(this.BaseDirectory, filePath);
+							cubeTreeFile.SourceFile = Path.GetRelativePath(this.BaseDirectory, filePath);
 						}
 						else {
 							// 不是子孙节点
-							newCubeTreeFile.BaseDirectory = null;
-							newCubeTreeFile.SourceFile = filePath;
+							cubeTreeFile.BaseDirectory = null;
+							cubeTreeFile.SourceFile = filePath;
 						}
-						newCubeTreeFile.LoadByFile();
+						cubeTreeFile.LoadByFile();
 
 						// 根据内容更新
 						if (this.UpdateByContentFunc != null) {

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Application = System.Windows.Application;
 using Binding = System.Windows.Data.Binding;
-using StlTriangle = Hi.Geom.Tri3d;
 using UITextBox = System.Windows.Controls.TextBox;
 using UIUserControl = System.Windows.Controls.UserControl;
 
@@ -211,7 +210,7 @@ namespace HiNC_2025_win_desktop.Geom {
 						StlFile.LoadStlByFile(sourceBaseDirectory);
 
 						// 更新状态
-						_logger.LogInformation($"{string.Format(Application.Current.FindResource("StlFile_Status_Loaded") as string, System.IO.Path.GetFileName(newFilePath))}");
+						_logger.LogInformation(string.Format(Application.Current.FindResource("StlFile_Status_Loaded") as string, System.IO.Path.GetFileName(newFilePath)));
 
 						// 调用更新回调
 						await this._updateByContentFunc();
@@ -221,7 +220,7 @@ namespace HiNC_2025_win_desktop.Geom {
 					}
 					else {
 						// A missing file is only logged; the status text is not changed.
-						_logger.LogWarning($"{string.Format(Application.Current.FindResource("StlFile_Status_Error") as string, System.IO.Path.GetFileName(newFilePath))}");
+						_logger.LogWarning(string.Format(Application.Current.FindResource("StlFile_Status_Error") as string, System.IO.Path.GetFileName(newFilePath)));
 					}
 				}
 				catch (Exception ex) {
@@ -252,7 +251,7 @@ namespace HiNC_2025_win_desktop.Geom {
 					StlFile.LoadStlByFile(BaseDirectory);
 
 					// 更新状态
-					_logger.LogInformation($"{string.Format(Application.Current.FindResource("StlFile_Status_Loaded") as string, Path.GetFileName(filePath))}");
+					_logger.LogInformation(string.Format(Application.Current.FindResource("StlFile_Status_Loaded") as string, Path.GetFileName(filePath)));
 
 					// 调用更新回调
 					await this._updateByContentFunc();
@@ -261,7 +260,7 @@ namespace HiNC_2025_win_desktop.Geom {
 					TriggerLooseUpdate();
 				}
 				else {
-					_logger.LogWarning($"{string.Format(Application.Current.FindResource("StlFile_Status_Error") as string, Path.GetFileName(StlFile.SourceFile))}");
+					_logger.LogWarning(string.Format(Application.Current.FindResource("StlFile_Status_Error") as string, Path.GetFileName(StlFile.SourceFile)));
 				}
 			}
 			catch (Exception ex) {

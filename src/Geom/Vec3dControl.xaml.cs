@@ -193,7 +193,7 @@ namespace HiNC_2025_win_desktop.Geom
                 var vec3d = _getterFunc.Invoke();
                 if (vec3d is not null)
                 {
-                    // 单位化VecDouble（自动处理零向量）
+                    // 单位化Vec3d（自动处理零向量）
                     vec3d.Normalize();
                     
                     // 更新UI显示
@@ -320,9 +320,9 @@ namespace HiNC_2025_win_desktop.Geom
                     await UpdateVectorValues(tx, ty, tz);
                 }
                 // 方法3: 尝试宽松解析（提取所有数字）
-                else if (TryParseLooseVector(cleanText, out var loose_x, out var loose_y, out var loose_z))
+                else if (TryParseLooseVector(cleanText, out var looseX, out var looseY, out var looseZ))
                 {
-                    await UpdateVectorValues(loose_x, loose_y, loose_z);
+                    await UpdateVectorValues(looseX, looseY, looseZ);
                 }
             }
             catch (Exception ex)
@@ -375,8 +375,9 @@ namespace HiNC_2025_win_desktop.Geom
             Match match = MatrixRegex.Match(text);
             if (match.Success && match.Groups.Count >= 8)
             {
-                // 平移分量通常在第四列前三项（索引3,7,11）: group 4 of the repeated group holds
-                // the fourth number of each of the first three rows.
+                // 平移分量通常在第四列前三项（索引3,7,11）
+                // Group 4 of the repeated group holds the fourth number of each of the first three
+                // rows.
                 if (double.TryParse(match.Groups[4].Captures[0].Value, CultureInfo.InvariantCulture, out tx) &&
                     double.TryParse(match.Groups[4].Captures[1].Value, CultureInfo.InvariantCulture, out ty) &&
                     double.TryParse(match.Groups[4].Captures[2].Value, CultureInfo.InvariantCulture, out tz))
