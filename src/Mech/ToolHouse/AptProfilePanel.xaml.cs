@@ -101,9 +101,9 @@ public partial class AptProfilePanel : UserControl, INotifyPropertyChanged
     private void UpdateInterfaceSpecificFields()
     {
         // 隐藏所有特定参数
-        RoundRadiusGrid.Visibility = Visibility.Collapsed;
         // All optional rows are hidden first so rows from a previously shown profile type do not
         // stay visible.
+        RoundRadiusGrid.Visibility = Visibility.Collapsed;
         RoundRingRadiusGrid.Visibility = Visibility.Collapsed;
         RoundRingHeightGrid.Visibility = Visibility.Collapsed;
         BottomConeAngleGrid.Visibility = Visibility.Collapsed;

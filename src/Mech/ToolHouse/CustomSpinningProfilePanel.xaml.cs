@@ -49,9 +49,9 @@ public partial class CustomSpinningProfilePanel : UserControl
             if (!_isUpdating && _customSpinningProfile != null)
             {
                 // Geometry that is not IGetStl is dropped without raising OnProfileChanged.
-                if (geom is IGetStl geoBase)
+                if (geom is IGetStl getStl)
                 {
-                    _customSpinningProfile.Geom = geoBase;
+                    _customSpinningProfile.Geom = getStl;
                     OnProfileChanged?.Invoke();
                 }
             }

@@ -89,14 +89,14 @@ public partial class CutterManagementPanel : UserControl, INotifyPropertyChanged
         ObjectManagementButton.FileExtension = ".Cutter";
         ObjectManagementButton.FileDescription = GetResource("Cutter_FileDescription");
         ObjectManagementButton.LoadType = typeof(Hi.Machining.ICutter);
-        // Both sub-panels are built once and reused; UpdateUI only swaps which one the presenter
-        // shows.
         ObjectManagementButton.LoadResources = [];
         ObjectManagementButton.SetFileDelegate = null;
         ObjectManagementButton.EditorPanel = CutterContentPresenter;
         ObjectManagementButton.ObjectLoaded += OnObjectLoaded;
         ObjectManagementButton.ObjectPasted += OnObjectPasted;
 
+        // Both sub-panels are built once and reused; UpdateUI only swaps which one the presenter
+        // shows.
         // MillingCutterPanel を初期化
         _millingCutterPanel = new MillingCutterPanel();
         _millingCutterPanel.BaseDirectory = BaseDirectory;

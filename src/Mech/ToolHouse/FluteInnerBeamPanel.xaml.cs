@@ -193,7 +193,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
         /// </summary>
         private void UpdateUI()
         {
-            // Nested calls return at once, e.g. when the SelectionIndex assignments below raise
+            // Nested calls return at once, e.g. when the SelectedIndex assignments below raise
             // SelectionChanged.
             if (_isUpdating) return;
 
@@ -223,7 +223,7 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
                             UpdateConstRatioPanel(crp);
                             break;
 
-                        case CustomSpinningProfile csp:
+                        case CustomSpinningProfile:
                             ProfileTypeComboBox.SelectedIndex = 2;
                             ProfileContentPresenter.Content = _customSpinningPanel;
                             // Blocks the UI thread until the custom panel refreshes; its setter

@@ -240,8 +240,8 @@ namespace HiNC_2025_win_desktop.Mech.ToolHouse
             }
             finally
             {
-                // No catch here, unlike the other panel: exceptions propagate to the caller, but
-                // the guard is still cleared.
+                // No catch here: exceptions propagate to the caller, but the guard is still
+                // cleared.
                 _isUpdating = false;
             }
         }

@@ -156,7 +156,7 @@ public partial class MaterialTabPanel : UserControl, INotifyPropertyChanged
                 Title = "Select Shank Material",
                 Filter = $"Structure Material (*.{StructureMaterial.XName})|*.{StructureMaterial.XName}|" +
                          $"Cutter Material (*.{CutterMaterial.XName})|*.{CutterMaterial.XName}|" +
-                         $"All Files (*.*)|*.*",
+                         "All Files (*.*)|*.*",
                 InitialDirectory = BaseDirectory ?? ""
             };
 
@@ -182,7 +182,7 @@ public partial class MaterialTabPanel : UserControl, INotifyPropertyChanged
                 Title = "Select Shank Material from Resources",
                 Filter = $"Structure Material (*.{StructureMaterial.XName})|*.{StructureMaterial.XName}|" +
                          $"Cutter Material (*.{CutterMaterial.XName})|*.{CutterMaterial.XName}|" +
-                         $"All Files (*.*)|*.*",
+                         "All Files (*.*)|*.*",
                 InitialDirectory = GetResourceDirectory("StructureMaterial")
             };
 
@@ -275,7 +275,7 @@ public partial class MaterialTabPanel : UserControl, INotifyPropertyChanged
         }
     }
 
-    private void BrowseFlutResourceButton_Click(object sender, RoutedEventArgs e)
+    private void BrowseFluteResourceButton_Click(object sender, RoutedEventArgs e)
     {
         if (_isUpdating || MillingCutter == null) return;
 

@@ -197,8 +197,7 @@ public partial class PropertyTabPanel : UserControl, INotifyPropertyChanged
         MillingCutter.ShankMassAssignmentMode = MillingCutter.MassAssignmentMode.Auto;
         // Turning Auto on overwrites the mass with the estimate at once; turning it off keeps the
         // current value as the new manual mass.
-        double guessMass = MillingCutter.GetGuessShankMass_g();
-        MillingCutter.ShankMass_g = guessMass;
+        MillingCutter.ShankMass_g = MillingCutter.GetGuessShankMass_g();
       }
       else
       {

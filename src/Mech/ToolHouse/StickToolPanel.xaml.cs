@@ -118,7 +118,7 @@ public partial class StickToolPanel : UserControl, INotifyPropertyChanged
         HolderContentPresenter.Content = _holderPanel;
 
         // 根据用户服务的 EnablePhysics 属性显示/隐藏物理模拟标签
-        UpdateIntelligentHolderTabVisibility();
+        UpdatePhysicsTabVisibility();
     }
 
     private void OnObjectLoaded(object obj)
@@ -370,7 +370,7 @@ public partial class StickToolPanel : UserControl, INotifyPropertyChanged
     /// <summary>
     /// 根据用户服务的 EnablePhysics 属性更新物理模拟标签可见性
     /// </summary>
-    private void UpdateIntelligentHolderTabVisibility()
+    private void UpdatePhysicsTabVisibility()
     {
         // The physics tab is found by position: it is the fourth TabItem in the XAML, at index 3.
         // Adding or reordering tabs before it changes which tab gets hidden.
