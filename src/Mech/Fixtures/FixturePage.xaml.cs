@@ -92,8 +92,6 @@ public partial class FixturePage : UserControl, IDisposable
         // 初始化显示选项
         InitializeDisplayOptions();
 
-        var geomTransformer = Fixture?.Geom;
-
         // 初始化几何管理控件
         GeometryManagementControl.GetterFunc = () => Fixture?.Geom as IStlSource;
         GeometryManagementControl.SetterFunc = async (geometry) =>

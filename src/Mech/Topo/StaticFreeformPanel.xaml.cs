@@ -68,10 +68,6 @@ namespace HiNC_2025_win_desktop.Mech.Topo
       M44.TextChanged += Matrix_TextChanged;
     }
 
-    /// <summary>
-    /// Unlike the other panels, the getter is stored first; order does not matter here because
-    /// UpdateUI only reads the getter.
-    /// </summary>
     public void Initialize(Func<StaticFreeform> getStaticFreeformFunc, Func<System.Threading.Tasks.Task> updateByTransformFunc = null)
     {
       // 先设置回调函数，再更新 UI

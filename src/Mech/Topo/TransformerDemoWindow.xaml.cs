@@ -97,8 +97,6 @@ public partial class TransformerDemoWindow : Window
     private async void ResetTransformer_Click(object sender, RoutedEventArgs e)
     {
         _transformer = new NoTransform();
-        // The panel keeps the same lambda, which reads the field, so reassigning it is not
-        // required for the panel to see the new NoTransform.
         TransformerSelectPanel.GetTransformerFunc = () => _transformer;
         TransformerSelectPanel.UpdateUI();
         await UpdateTransformer();

@@ -101,13 +101,15 @@ public partial class TransformerSelectPanel : UserControl
     
     private bool _showNoTransform = true;
     /// <summary>
-    /// 是否显示 NoTransform 类型，默认为 true; setting it rebuilds the list.
+    /// 是否显示 NoTransform 类型，默认为 true
+    /// Setting it rebuilds the list.
     /// </summary>
     public bool ShowNoTransform { get => _showNoTransform; set { _showNoTransform = value; InitializeTransformerList(); } }
     
     private bool _showNotSet = true;
     /// <summary>
-    /// 是否显示 NotSet 类型，默认为 true; setting it rebuilds the list.
+    /// 是否显示 NotSet 类型，默认为 true
+    /// Setting it rebuilds the list.
     /// </summary>
     public bool ShowNotSet { get => _showNotSet; set { _showNotSet = value; InitializeTransformerList(); } }
     
