@@ -677,11 +677,11 @@ namespace HiNC_2025_win_desktop.Mission
         /// </summary>
         private bool ShouldPreventMove(EnablingWrapper entry)
         {
-            // Prevent moving PreSettingCommand away from first position if it's the only command
+            // Prevent moving PreSettingCommand away from first position if it's the only PreSettingCommand
             if (entry.Command is PreSettingCommand && _commandEntries.IndexOf(entry) == 0 && IsOnlyPreSettingCommand())
                 return true;
                 
-            // Prevent moving PostExecutionCommand away from last position if it's the only command
+            // Prevent moving PostExecutionCommand away from last position if it's the only PostExecutionCommand
             if (entry.Command is PostExecutionCommand && _commandEntries.IndexOf(entry) == _commandEntries.Count - 1 && IsOnlyPostExecutionCommand())
                 return true;
                 
@@ -721,8 +721,7 @@ namespace HiNC_2025_win_desktop.Mission
             if (value == null || parameter == null)
                 return false;
                 
-            string parameterString = parameter.ToString();
-            return value.GetType().Name == parameterString;
+            return value.GetType().Name == parameter.ToString();
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

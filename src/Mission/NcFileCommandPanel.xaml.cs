@@ -88,7 +88,7 @@ public partial class NcFileCommandPanel : UserControl
                     // delegate type of the editor's TextChanged event or AddEventHandler throws
                     // and the catch below disables AvalonEdit.
                     EventHandler handler = NcCodeEditor_TextChanged;
-                    ((dynamic)textChangedEvent).AddEventHandler(_avalonEditor, handler);
+                    textChangedEvent.AddEventHandler(_avalonEditor, handler);
                 }
                 
                 // Set AvalonEdit as content
@@ -492,8 +492,7 @@ public partial class NcFileCommandPanel : UserControl
             // unsaved and no message is shown.
             if (!string.IsNullOrEmpty(_currentFilePath) && File.Exists(_currentFilePath))
             {
-                string content = GetEditorContent();
-                File.WriteAllText(_currentFilePath, content);
+                File.WriteAllText(_currentFilePath, GetEditorContent());
                 _hasUnsavedChanges = false;
                 
                 string message = Application.Current.FindResource(nameof(Translations.NcFile_FileSaved)) as string;

@@ -104,8 +104,7 @@ namespace HiNC_2025_win_desktop.Mission
                         // full path.
                         if (!string.IsNullOrEmpty(BaseDirectory) && PathUtil.IsDescendant(selectedPath, BaseDirectory))
                         {
-                            string relativePath = Path.GetRelativePath(BaseDirectory, selectedPath);
-                            command.RuntimeGeomFile = relativePath;
+                            command.RuntimeGeomFile = Path.GetRelativePath(BaseDirectory, selectedPath);
                         }
                         else
                         {
@@ -176,8 +175,7 @@ namespace HiNC_2025_win_desktop.Mission
             ResolutionParametersPanel.Content = null;
 
             // UI parameters for FixedResolution
-            var res = command.MachiningMotionResolution;
-            if (res is FixedMachiningMotionResolution fixedRes)
+            if (command.MachiningMotionResolution is FixedMachiningMotionResolution fixedRes)
             {
                 var panel = new StackPanel { Orientation = Orientation.Horizontal };
 
